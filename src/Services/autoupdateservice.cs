@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows;
+using nordaria.Services;
+
+namespace nordaria.Services
+{
+    // AIDEV-NOTE: GECE YARISI OTO GÜNCELLEME (AUTO-UPDATE SERVICE)
+    // - Timer her 30 saniyede ayarlanan saati kontrol eder.
+    // - Kilit mekanizması eşzamanlı çalışmayı engeller.
+    public class AutoUpdateService
+    {
+        private static AutoUpdateService? _instance;
+        public static AutoUpdateService Instance => _instance ?? (_instance = new AutoUpdateService());
+
+        private Timer? _timer;
+        // İFADE: Çakışmayı (paralel çalışmayı) önlemek için senkronizasyon kilidi
+        private readonly object _lock = new object();
+        private bool _isUpdating = false;
+
+        public AutoUpdateService()
+        {
+            // İFADE: Timer Start çağrılana kadar devre dışı olarak oluşturulur
+            _timer = new Timer(TimerCallback, null, Timeout.Infinite, Timeout.Infinite);
+        }
+
+        public void Start()
+        {
+            // İFADE: UI thread üzerinde çalışan ana ekranı bloklamamak için Timer 30 sn sonra başlatılır
+            _timer?.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+        }
+
+        public void Stop()
+        {
+            _timer?.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        private async void TimerCallback(object? state)
+        {
+            // İFADE: Timer (zamanlayıcı) üst üste tetiklendiğinde senkronizasyon çakışmasını engelle
+            lock (_lock)
+            {
+                if (_isUpdating) return;
+                _isUpdating = true;
+            }
+
+            try
+            {
+                var settings = ConfigService.Instance.Settings;
+                if (!settings.AutoUpdateEnabled) 
+                {
+                    _isUpdating = false;
+                    return;
+                }
+
+                // İFADE: AutoUpdateTime (Saat:Dakika) parse edilmesi başarılı olursa bu değer saatle karşılaştırılır
+                if (!TimeSpan.TryParse(settings.AutoUpdateTime, out var targetTime))
+                {
+                    _isUpdating = false;
+                    return;
+                }
+
+                var now = DateTime.Now;
+                
+                // İFADE: Saat ve dakika tam uyuşuyorsa gün içinde bugün henüz çalışmamış olmalı
+                bool isTimeMatch = now.Hour == targetTime.Hours && now.Minute == targetTime.Minutes;
+                bool hasRunToday = settings.LastAutoUpdate.Date == now.Date;
+
+                if (isTimeMatch && !hasRunToday)
+                {
+                    await System.Threading.Tasks.Task.Run(async () => 
+                    {
+                        // İFADE: Tüm verileri arka planda senkronize et
+                        await DataSyncService.Instance.SyncAllDataAsync(isAutoTrigger: false, showUi: false).ConfigureAwait(false);
+                    }).ConfigureAwait(false);
+
+                    // İFADE: Senkronizasyon tamamlandıktan sonra UI thread üzerinde last update kaydedilir
+                    await Application.Current.Dispatcher.InvokeAsync(() => 
+                    {
+                        settings.LastAutoUpdate = DateTime.Now;
+                        ConfigService.Instance.Save();
+                    });
+                }
+            }
+            catch(Exception){}
+            finally
+            {
+                // İFADE: İşlem bitimi senkronizasyon kilidinin finally bloğunda açılması
+                _isUpdating = false;
+            }
+        }
+
+        public void Dispose()
+        {
+            _timer?.Dispose();
+        }
+    }
+
+public class RemoteConfig
+{
+    [System.Text.Json.Serialization.JsonPropertyName("servers")]
+    public List<string> Servers { get; set; } = new List<string>();
+
+    [System.Text.Json.Serialization.JsonPropertyName("announcement_title")]
+    public string? AnnouncementTitle { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("announcement_msg")]
+    public string? AnnouncementMsg { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("announcement_date")]
+    public string? AnnouncementDate { get; set; }
+    
+    [System.Text.Json.Serialization.JsonPropertyName("version")]
+    public VersionInfo? Version { get; set; }
+    
+    [System.Text.Json.Serialization.JsonPropertyName("whatsapp_url")]
+    public string? WhatsappUrl { get; set; }
+    
+    [System.Text.Json.Serialization.JsonPropertyName("telegram_url")]
+    public string? TelegramUrl { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("apk_url")]
+    public string? ApkUrl { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("signup_url")]
+    public string? SignupUrl { get; set; }
+    
+    [System.Text.Json.Serialization.JsonPropertyName("website_url")]
+    public string? WebsiteUrl { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("extend_subscription_url")]
+    public string? ExtendSubscriptionUrl { get; set; }
+}
+
+public class VersionInfo
+{
+    [System.Text.Json.Serialization.JsonPropertyName("number")]
+    public string? Number { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("url")]
+    public string? Url { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("mandatory")]
+    public bool Mandatory { get; set; }
+    [System.Text.Json.Serialization.JsonPropertyName("changelog")]
+    public string? Changelog { get; set; }
+}
+
+public static class ConfigManager
+{
+    public static RemoteConfig? RemoteConfig { get; private set; }
+
+    public static void SetConfig(RemoteConfig config)
+    {
+        RemoteConfig = config;
+    }
+
+    public static List<string> GetServers()
+    {
+        if (RemoteConfig != null && RemoteConfig.Servers != null && RemoteConfig.Servers.Count > 0)
+        {
+            return RemoteConfig.Servers;
+        }
+        
+        // Fallback servers
+        return new List<string>
+        {
+            "http://stream-server.example:8080"
+        };
+    }
+}
+}
