@@ -72,7 +72,7 @@ namespace nordaria.Services
                     await System.Threading.Tasks.Task.Run(async () => 
                     {
                         // İFADE: Tüm verileri arka planda senkronize et
-                        await DataSyncService.Instance.SyncAllDataAsync(isAutoTrigger: false, showUi: false).ConfigureAwait(false);
+                        await DataSyncService.Instance.SyncAllDataAsync().ConfigureAwait(false);
                     }).ConfigureAwait(false);
 
                     // İFADE: Senkronizasyon tamamlandıktan sonra UI thread üzerinde last update kaydedilir

@@ -36,6 +36,7 @@ namespace nordaria.Services
         public bool VlcSubtitlesEnabled { get; set; } = true;
         public string PreferredAudioLanguage { get; set; } = "off";
         public string PreferredSubtitleLanguage { get; set; } = "off";
+        public string DeviceVerificationUrl { get; set; } = "";
     }
 
     public class ConfigService

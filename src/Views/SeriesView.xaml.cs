@@ -221,7 +221,7 @@ namespace nordaria.Views
                 if (category.CategoryId == "all")
                 {
                     ContentLoading.Visibility = Visibility.Visible;
-                    var all = await DatabaseService.Instance.GetSeriesStreamsAsync();
+                    var all = await DatabaseService.Instance.GetSeriesStreamsAsync(null);
                     
                     // Series whose category is restricted are left out of "all", so locked content
                     // cannot be reached by bypassing its category.

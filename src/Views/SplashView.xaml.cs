@@ -86,7 +86,7 @@ namespace nordaria.Views
                             }
                             else
                             {
-                                errorMessage = App.GetResourceString("str_invalid_credentials");
+                                errorMessage = App.GetResourceString("str_login_failed");
                             }
                         }
                         catch (Exception ex)
@@ -129,7 +129,7 @@ namespace nordaria.Views
                             {
                                 try
                                 {
-                                    await DataSyncService.Instance.SyncAllDataAsync(force: false);
+                                    await DataSyncService.Instance.SyncAllDataAsync(forceRefresh: false);
                                 }
                                 catch (Exception) { }
                             });
@@ -148,7 +148,7 @@ namespace nordaria.Views
                             // animate the bar. Because of this, the event handlers below are
                             // called off the UI thread.
                             bool syncSuccess = await Task.Run(() =>
-                                DataSyncService.Instance.SyncAllDataAsync(force: true)
+                                DataSyncService.Instance.SyncAllDataAsync(forceRefresh: true)
                             );
 
                             // DataSyncService is a shared instance. Without unsubscribing, it
