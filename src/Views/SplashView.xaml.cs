@@ -99,6 +99,7 @@ namespace nordaria.Views
                     // without a successful login.
                     if (response != null && response.UserInfo != null && response.UserInfo.Auth == 1)
                     {
+                        profileService.SetActiveProfile(autoLoginProfile.Id);
                         await DatabaseService.Instance.InitializeForProfileAsync(autoLoginProfile.Id);
 
                         autoLoginProfile.LastLogin = DateTime.Now;
