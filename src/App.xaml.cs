@@ -45,6 +45,7 @@ namespace nordaria
         private void Application_Exit(object sender, ExitEventArgs e)
         {
             AutoUpdateService.Instance.Stop();
+            VpnService.Instance.Disconnect();
         }
     }
 }
