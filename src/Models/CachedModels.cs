@@ -75,7 +75,6 @@ namespace nordaria.Models
         public string? Duration { get; set; }
         public string? Rating { get; set; }
         public string? Trailer { get; set; }
-        public string? TmdbId { get; set; }
         public string? ContainerExtension { get; set; }
     }
 
@@ -91,7 +90,6 @@ namespace nordaria.Models
         public string? Cast { get; set; }
         public string? ReleaseDate { get; set; }
         public string? Rating { get; set; }
-        public string? TmdbId { get; set; }
         public string? EpisodesJson { get; set; }
     }
 

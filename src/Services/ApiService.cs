@@ -108,7 +108,6 @@ namespace nordaria.Services
                 Duration = (string?)info["duration"],
                 Rating = (string?)info["rating"],
                 Trailer = (string?)info["youtube_trailer"],
-                TmdbId = (string?)info["tmdb_id"],
                 ContainerExtension = (string?)data["container_extension"]
             };
         }
@@ -156,7 +155,6 @@ namespace nordaria.Services
                 Cast = (string?)info["cast"],
                 ReleaseDate = (string?)info["releaseDate"] ?? (string?)info["release_date"],
                 Rating = (string?)info["rating"],
-                TmdbId = (string?)info["tmdb"] ?? (string?)info["tmdb_id"],
                 EpisodesJson = JsonConvert.SerializeObject(episodes)
             };
         }

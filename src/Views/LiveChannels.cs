@@ -65,6 +65,26 @@ namespace nordaria.Views
             return false;
         }
 
+        /// <summary>
+        /// Selects the start channel's category (else "All Channels") and then the channel, when that
+        /// category lists it; returns the channel found.
+        /// </summary>
+        public static LiveStream? SelectStart(ListBox categoryList, ListBox channelList, string? categoryId, string? streamId)
+        {
+            var categories = (List<Category>)categoryList.ItemsSource;
+            categoryList.SelectedItem = categories.FirstOrDefault(c => categoryId != null && c.CategoryId == categoryId) ?? categories[0];
+            var found = (channelList.ItemsSource as IEnumerable<LiveStream>)?.FirstOrDefault(c => streamId != null && c.StreamId == streamId);
+            if (found != null)
+            {
+                channelList.SelectedItem = found;
+                channelList.ScrollIntoView(found);
+            }
+            return found;
+        }
+
+        public static LiveStream? SelectStart(ListBox categoryList, ListBox channelList, LiveStream? start) =>
+            SelectStart(categoryList, channelList, start?.CategoryId, start?.StreamId);
+
         public static DispatcherTimer StartClock(TextBlock text)
         {
             void Tick() => text.Text = DateTime.Now.ToString(ConfigService.Instance.Settings?.Is24HourFormat == true ? "HH:mm" : "hh:mm tt");

@@ -39,13 +39,8 @@ namespace nordaria.Views
             {
                 (_channels, var categories) = await LiveChannels.LoadAsync(c => true);
                 CategoryList.ItemsSource = categories;
-                CategoryList.SelectedItem = categories.FirstOrDefault(c => categoryId != null && c.CategoryId == categoryId) ?? categories[0];
-                var start = _shown.FirstOrDefault(c => streamId != null && c.StreamId == streamId);
-                if (start != null)
-                {
-                    ChannelList.ScrollIntoView(start);
-                    PlayChannel(start);
-                }
+                var start = LiveChannels.SelectStart(CategoryList, ChannelList, categoryId, streamId);
+                if (start != null) PlayChannel(start);
             }
             catch (Exception ex)
             {

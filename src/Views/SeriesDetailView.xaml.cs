@@ -62,7 +62,7 @@ namespace nordaria.Views
                 PlotText.Text = App.GetResourceString("str_no_description");
                 ModernDialog.ShowError(string.Format(App.GetResourceString("str_episodes_loading_error"), ex.Message), App.GetResourceString("str_error"), Window.GetWindow(this));
             }
-            var cast = await DetailPage.LoadCastAsync(_detail?.TmdbId, _series.Name, true);
+            var cast = await DetailPage.LoadCastAsync(_series.Name, true);
             CastList.ItemsSource = cast;
             CastHeader.Visibility = cast.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }

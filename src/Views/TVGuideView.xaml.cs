@@ -41,13 +41,7 @@ namespace nordaria.Views
                 EmptyText.Text = App.GetResourceString("str_no_channel_epg");
                 EmptyText.Visibility = _channels.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 CategoryList.ItemsSource = categories;
-                CategoryList.SelectedItem = categories.FirstOrDefault(c => start?.CategoryId != null && c.CategoryId == start.CategoryId) ?? categories[0];
-                var found = _shown.FirstOrDefault(c => start?.StreamId != null && c.StreamId == start.StreamId);
-                if (found != null)
-                {
-                    ChannelList.SelectedItem = found;
-                    ChannelList.ScrollIntoView(found);
-                }
+                LiveChannels.SelectStart(CategoryList, ChannelList, start);
             }
             catch (Exception ex)
             {
