@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using nordaria.Models;
 using nordaria.Services;
 
@@ -15,7 +14,6 @@ namespace nordaria.Views
     /// </summary>
     public partial class CatchupView : Page
     {
-        private readonly DispatcherTimer _clockTimer;
         private List<LiveStream> _channels = new List<LiveStream>();
         private List<LiveStream> _shown = new List<LiveStream>();
         private LiveStream? _channel;
@@ -28,7 +26,7 @@ namespace nordaria.Views
         {
             InitializeComponent();
             ChannelTitle.Text = App.GetResourceString("str_select_channel");
-            _clockTimer = LiveChannels.StartClock(TimeText);
+            PageClock.Attach(this, TimeText);
             LoadAsync(stream);
         }
 
@@ -102,7 +100,6 @@ namespace nordaria.Views
 
         private void Back_Click(object sender, RoutedEventArgs e)
         {
-            _clockTimer.Stop();
             NavigationService?.GoBack();
         }
     }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 using nordaria.Models;
 using nordaria.Services;
 
@@ -84,16 +83,6 @@ namespace nordaria.Views
 
         public static LiveStream? SelectStart(ListBox categoryList, ListBox channelList, LiveStream? start) =>
             SelectStart(categoryList, channelList, start?.CategoryId, start?.StreamId);
-
-        public static DispatcherTimer StartClock(TextBlock text)
-        {
-            void Tick() => text.Text = DateTime.Now.ToString(ConfigService.Instance.Settings?.Is24HourFormat == true ? "HH:mm" : "hh:mm tt");
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            timer.Tick += (s, e) => Tick();
-            timer.Start();
-            Tick();
-            return timer;
-        }
 
         /// <summary>
         /// A programme as a row: live (airing now), upcoming, or archived (past, on a channel with archive,

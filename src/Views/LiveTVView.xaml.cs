@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using nordaria.Models;
 using nordaria.Services;
 
@@ -15,7 +14,6 @@ namespace nordaria.Views
     /// </summary>
     public partial class LiveTVView : Page
     {
-        private readonly DispatcherTimer _clockTimer;
         private List<LiveStream> _channels = new List<LiveStream>();
         private List<LiveStream> _categoryChannels = new List<LiveStream>();
         private List<LiveStream> _shown = new List<LiveStream>();
@@ -28,7 +26,7 @@ namespace nordaria.Views
             ChannelSearchPlaceholder.Text = App.GetResourceString("str_search_channels");
             NowLabel.Text = App.GetResourceString("str_select_channel");
             NowTitle.Text = App.GetResourceString("str_select_channel_desc");
-            _clockTimer = LiveChannels.StartClock(TimeText);
+            PageClock.Attach(this, TimeText);
             LoadAsync(streamId, categoryId);
         }
 
@@ -108,7 +106,6 @@ namespace nordaria.Views
 
         private void Back_Click(object sender, RoutedEventArgs e)
         {
-            _clockTimer.Stop();
             NavigationService?.GoBack();
         }
     }

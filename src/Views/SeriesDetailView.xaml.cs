@@ -38,7 +38,7 @@ namespace nordaria.Views
                 series.Name = series.Name.Substring(0, series.Name.LastIndexOf(" - E"));
             TitleText.Text = series.Name;
             DetailPage.SetCover(CoverImage, BackdropImage, series.Cover);
-            DetailPage.AttachClock(this, TimeText);
+            PageClock.Attach(this, TimeText);
             LoadAsync();
         }
 
