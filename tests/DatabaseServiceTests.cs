@@ -37,6 +37,18 @@ namespace nordaria.Tests
         }
 
         [Fact]
+        public async Task Categories_of_the_three_types_can_be_saved_at_once_as_the_sync_does()
+        {
+            await Db.InitializeForProfileAsync("parallel-sync");
+            List<Category> Cats(int count) => Enumerable.Range(1, count).Select(i => new Category { CategoryId = i.ToString(), CategoryName = "Cat " + i }).ToList();
+            for (int round = 0; round < 50; round++)
+            {
+                await Task.WhenAll(Db.SaveCategoriesAsync(Cats(400), "live"), Db.SaveCategoriesAsync(Cats(300), "vod"), Db.SaveCategoriesAsync(Cats(200), "series"));
+                Assert.Equal((400, 300, 200), ((await Db.GetCategoriesAsync("live")).Count, (await Db.GetCategoriesAsync("vod")).Count, (await Db.GetCategoriesAsync("series")).Count));
+            }
+        }
+
+        [Fact]
         public async Task Epg_window_keeps_overlapping_programmes_and_takes_the_channel_archive_flag()
         {
             await Db.SaveLiveStreamsAsync(new List<LiveStream>

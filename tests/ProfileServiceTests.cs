@@ -25,6 +25,22 @@ namespace nordaria.Tests
         }
 
         [Fact]
+        public void Auto_login_stays_only_on_the_profile_last_saved_with_it()
+        {
+            UserProfile Auto(string name) => new UserProfile { Name = name, ServerUrl = Setup.PanelUrl, Username = "demo", Password = "demo", AutoLogin = true };
+            var first = Auto("Living room");
+            var second = Auto("Bedroom");
+            ProfileService.Instance.AddProfile(first);
+            ProfileService.Instance.AddProfile(second);
+            Assert.Equal(second.Id, new ProfileService().GetAutoLoginProfile()!.Id);
+
+            first.AutoLogin = true;
+            ProfileService.Instance.UpdateProfile(first);
+            Assert.False(second.AutoLogin);
+            Assert.Equal(first.Id, new ProfileService().GetAutoLoginProfile()!.Id);
+        }
+
+        [Fact]
         public void Parental_settings_belong_to_the_active_profile()
         {
             var first = Setup.UseNewProfile("Parent");

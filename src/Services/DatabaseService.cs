@@ -50,8 +50,9 @@ namespace nordaria.Services
                 if (_database != null) await _database.CloseAsync();
                 _currentDbPath = newDbPath;
                 // DateTimes are stored as ticks. Range comparisons on StartTime/EndTime and the
-                // prune cutoff therefore compare numbers.
-                _database = new SQLiteAsyncConnection(newDbPath, storeDateTimeAsTicks: true);
+                // prune cutoff therefore compare numbers. Without FullMutex sqlite-net takes its own
+                // lock on every call, so the sync's parallel saves never interleave their transactions.
+                _database = new SQLiteAsyncConnection(newDbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, storeDateTimeAsTicks: true);
                 await _database.EnableWriteAheadLoggingAsync();
                 await CreateTablesAsync();
             }
@@ -67,7 +68,7 @@ namespace nordaria.Services
             if (_database != null) return;
             string oldDbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "drarodor.db3");
             _currentDbPath = oldDbPath;
-            _database = new SQLiteAsyncConnection(oldDbPath, storeDateTimeAsTicks: true);
+            _database = new SQLiteAsyncConnection(oldDbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, storeDateTimeAsTicks: true);
             await _database.EnableWriteAheadLoggingAsync();
             await CreateTablesAsync();
         }

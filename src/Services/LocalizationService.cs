@@ -837,6 +837,8 @@ public static class LocalizationService
             { "str_max_connections", "Max. Verbindungen" },
             { "str_active_connections", "Aktive Verbindungen" },
             { "str_last_sync", "Letzte Synchronisierung" },
+            { "str_server", "Server" },
+            { "str_extend_subscription", "Abonnement verlängern" },
             { "str_plot", "Handlung" },
             { "str_cast", "Besetzung" },
             { "str_search_by_actor", "Nach Schauspieler suchen..." },

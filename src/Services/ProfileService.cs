@@ -124,6 +124,7 @@ public class ProfileService
     public void AddProfile(UserProfile profile)
     {
         Data.Profiles.Add(profile);
+        KeepAutoLoginOnlyOn(profile);
         Save();
     }
 
@@ -134,8 +135,15 @@ public class ProfileService
         {
             int index = Data.Profiles.IndexOf(existing);
             Data.Profiles[index] = profile;
+            KeepAutoLoginOnlyOn(profile);
             Save();
         }
+    }
+
+    // Only one profile signs in by itself: saving one with auto login on turns it off on the others.
+    private void KeepAutoLoginOnlyOn(UserProfile profile)
+    {
+        if (profile.AutoLogin) Data.Profiles.ForEach(p => p.AutoLogin = p.Id == profile.Id);
     }
 
     public void RemoveProfile(string profileId)

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 using System.Windows.Threading;
 using nordaria.Services;
 
@@ -837,7 +838,18 @@ namespace nordaria.Views
                  
                  _timer?.Stop();
                  _hasShownExpirationWarning = false;
-                 NavigationService?.Navigate(new LoginView());
+                 // Back and Escape must not return to the signed-out dashboard, so the back stack
+                 // is emptied once the login page has loaded, as Page_Loaded does here.
+                 var nav = NavigationService;
+                 if (nav == null) return;
+                 LoadCompletedEventHandler? clearBackStack = null;
+                 clearBackStack = (s, args) =>
+                 {
+                     nav.LoadCompleted -= clearBackStack;
+                     while (nav.CanGoBack) nav.RemoveBackEntry();
+                 };
+                 nav.LoadCompleted += clearBackStack;
+                 nav.Navigate(new LoginView());
              }
         }
         private async Task LoadRecentlyWatched()

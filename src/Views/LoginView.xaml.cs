@@ -168,6 +168,16 @@ namespace nordaria.Views
                         ModernDialog.ShowError(syncError, App.GetResourceString("str_error"), Window.GetWindow(this));
                     }
                 }
+                else
+                {
+                    // As in SplashView, the cached catalogue opens at once and the refresh (the daily
+                    // guide, the lists after 24 hours) runs in the background; its failure is not shown.
+                    _ = Task.Run(async () =>
+                    {
+                        try { await DataSyncService.Instance.SyncAllDataAsync(forceRefresh: false); }
+                        catch (Exception) { }
+                    });
+                }
 
                 NavigationService?.Navigate(new DashboardView());
             }
