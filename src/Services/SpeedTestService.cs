@@ -20,9 +20,9 @@ public class SpeedTestService
     private static SpeedTestService _instance;
     public static SpeedTestService Instance => _instance ??= new SpeedTestService();
 
-    // Public test files (Cloudflare speed test)
-    private const string DOWNLOAD_URL = "http://speed.cloudflare.com/__down?bytes=5000000";
-    private const string UPLOAD_URL = "http://speed.cloudflare.com/__up";
+    // Public test files (Cloudflare speed test by default), read from the settings on every run
+    private static string DOWNLOAD_URL => ConfigService.Instance.Settings.SpeedTestUrl + "/__down?bytes=5000000";
+    private static string UPLOAD_URL => ConfigService.Instance.Settings.SpeedTestUrl + "/__up";
     private const int TEST_DURATION_MS = 5000;
 
     public event Action<string> OnProgress;
@@ -42,7 +42,7 @@ public class SpeedTestService
             {
                 for (int i = 0; i < 20; i++)
                 {
-                    var reply = await pingSender.SendPingAsync("1.1.1.1", 1000);
+                    var reply = await pingSender.SendPingAsync(ConfigService.Instance.Settings.SpeedTestPingAddress, 1000);
                     if (reply.Status == IPStatus.Success)
                         pings.Add(reply.RoundtripTime);
                     await Task.Delay(50);

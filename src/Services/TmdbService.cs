@@ -55,7 +55,8 @@ public class TmdbService
 
     private readonly HttpClient _httpClient;
     private const string API_KEY = "YOUR_TMDB_API_KEY";
-    private const string BASE_URL = "https://api.themoviedb.org/3";
+    // Read on every call, as DeviceService reads its address (AppSettings.TmdbApiUrl).
+    private static string BASE_URL => ConfigService.Instance.Settings.TmdbApiUrl;
 
     private TmdbService()
     {

@@ -37,6 +37,9 @@ namespace nordaria.Services
         public string PreferredAudioLanguage { get; set; } = "off";
         public string PreferredSubtitleLanguage { get; set; } = "off";
         public string DeviceVerificationUrl { get; set; } = "";
+        public string TmdbApiUrl { get; set; } = "https://api.themoviedb.org/3";
+        public string SpeedTestPingAddress { get; set; } = "1.1.1.1";
+        public string SpeedTestUrl { get; set; } = "http://speed.cloudflare.com";
     }
 
     public class ConfigService

@@ -1,7 +1,11 @@
 // Stand-in for the IPTV panel (Xtream-style player_api.php and the stream addresses) and for the
 // device-verification server (device.php). It serves catalogue.json and answers every stream with
 // sample.ts, both beside the program. The device check always answers "blocked": it is a licence
-// check, and the stand-in never grants it. Usage: dotnet run --project stubs/panel -- 8080
+// check, and the stand-in never grants it. On the same port it also stands in for the TMDB API
+// (the calls TmdbService makes, under /3/, computed from the catalogue's "tmdb" part; the key is
+// not checked) and for the speed-test server (/__down?bytes=N, /__up). Point the app at it with
+// the settings TmdbApiUrl (http://127.0.0.1:8080/3), SpeedTestUrl (http://127.0.0.1:8080) and
+// SpeedTestPingAddress (127.0.0.1). Usage: dotnet run --project stubs/panel -- 8080
 using System.Collections.Specialized;
 using System.Net;
 using System.Text;
@@ -47,6 +51,15 @@ public static class PanelServer
             else if (seg[0] is "live" or "movie" or "series" or "timeshift" && seg.Length == (seg[0] == "timeshift" ? 6 : 4)
                      && User(cat, Uri.UnescapeDataString(seg[1]), Uri.UnescapeDataString(seg[2])) != null)
                 Send(ctx, 200, Clip, "video/mp2t");
+            else if (seg[0] == "3" && Tmdb(cat["tmdb"]!, seg[1..], ctx.Request.QueryString["query"] ?? "") is JsonNode answer)
+                Send(ctx, 200, answer.ToJsonString());
+            else if (path == "/__down")
+                Send(ctx, 200, new byte[int.Parse(ctx.Request.QueryString["bytes"] ?? "0")], "application/octet-stream");
+            else if (path == "/__up" && ctx.Request.HttpMethod == "POST")
+            {
+                ctx.Request.InputStream.CopyTo(Stream.Null);
+                Send(ctx, 200, "{}");
+            }
             else
                 Send(ctx, 404, "{}");
         }
@@ -113,6 +126,41 @@ public static class PanelServer
             });
         }
         return new JsonObject { ["epg_listings"] = list };
+    }
+
+    // TMDB answers: a search matches the query within a name or title, ignoring case; a person's
+    // credits and a title's cast are joined from the "cast" links, which carry the character.
+    static JsonNode? Tmdb(JsonNode db, string[] seg, string query)
+    {
+        JsonNode Typed(JsonNode item, string type, JsonNode? link = null)
+        {
+            var copy = item.DeepClone();
+            copy["media_type"] = type;
+            if (link != null) { copy["character"] = link["character"]!.DeepClone(); copy["order"] = link["order"]!.DeepClone(); }
+            return copy;
+        }
+        IEnumerable<JsonNode> Find(string part, string field) => db[part]!.AsArray()
+            .Select(n => n!).Where(n => n[field]!.ToString().Contains(query, StringComparison.OrdinalIgnoreCase));
+        JsonNode? ById(string part, JsonNode? id) => db[part]!.AsArray().FirstOrDefault(n => id != null && n!["id"]!.ToString() == id.ToString());
+        var links = db["cast"]!.AsArray().Select(l => l!);
+        var movies = Find("movies", "title").Select(m => Typed(m, "movie"));
+        var tv = Find("tv", "name").Select(t => Typed(t, "tv"));
+        var people = Find("people", "name").Select(p => Typed(p, "person"));
+        JsonObject Results(IEnumerable<JsonNode> items) => new() { ["results"] = new JsonArray(items.ToArray()) };
+        JsonObject Cast(IEnumerable<JsonNode> items) => new() { ["cast"] = new JsonArray(items.ToArray()) };
+        return seg switch
+        {
+            ["search", "person"] => Results(people),
+            ["search", "movie"] => Results(movies),
+            ["search", "tv"] => Results(tv),
+            ["search", "multi"] => Results(movies.Concat(tv).Concat(people)),
+            ["person", var id] => ById("people", id)?.DeepClone(),
+            ["person", var id, "combined_credits"] => Cast(links.Where(l => l["person"]!.ToString() == id)
+                .Select(l => l["movie"] != null ? Typed(ById("movies", l["movie"])!, "movie", l) : Typed(ById("tv", l["tv"])!, "tv", l))),
+            ["movie" or "tv", var id, "credits"] => Cast(links.Where(l => l[seg[0]]?.ToString() == id)
+                .Select(l => Typed(ById("people", l["person"])!, "person", l))),
+            _ => null
+        };
     }
 
     static void Send(HttpListenerContext ctx, int status, string json) => Send(ctx, status, Encoding.UTF8.GetBytes(json), "application/json");
