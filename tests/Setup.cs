@@ -8,7 +8,8 @@ using nordaria.Services;
 namespace nordaria.Tests
 {
     // Runs before any test touches a service: a fresh LocalApplicationData (XDG_DATA_HOME) and the
-    // stand-in panel (stubs/panel) on a free loopback port.
+    // stand-in panel (stubs/panel) on a free loopback port, with the TMDB and speed-test settings
+    // pointed at it.
     internal static class Setup
     {
         public static string PanelUrl = "";
@@ -23,6 +24,10 @@ namespace nordaria.Tests
             probe.Stop();
             PanelServer.Start(port);
             PanelUrl = $"http://127.0.0.1:{port}";
+            var settings = ConfigService.Instance.Settings;
+            settings.TmdbApiUrl = PanelUrl + "/3";
+            settings.SpeedTestUrl = PanelUrl;
+            settings.SpeedTestPingAddress = "127.0.0.1";
         }
 
         public static UserProfile UseNewProfile(string name)

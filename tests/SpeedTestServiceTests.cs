@@ -10,10 +10,6 @@ namespace nordaria.Tests
         [Fact]
         public async Task Speed_test_against_the_stand_in_measures_download_and_upload()
         {
-            var settings = ConfigService.Instance.Settings;
-            settings.SpeedTestUrl = Setup.PanelUrl;
-            settings.SpeedTestPingAddress = "127.0.0.1";
-
             var result = await SpeedTestService.Instance.RunTestAsync();
 
             Assert.True(result.DownloadSpeed > 0, $"download {result.DownloadSpeed}");

@@ -9,14 +9,7 @@ namespace nordaria.Tests
     [Collection("Services")]
     public class TmdbServiceTests
     {
-        private static TmdbService Tmdb
-        {
-            get
-            {
-                ConfigService.Instance.Settings.TmdbApiUrl = Setup.PanelUrl + "/3";
-                return TmdbService.Instance;
-            }
-        }
+        private static TmdbService Tmdb => TmdbService.Instance;
 
         // The dashboard then hands these credits to DatabaseService.MatchTmdbCreditsWithLocalAsync,
         // which builds its results with App.GetResourceString, a WPF type, so it can't run here.
