@@ -42,6 +42,10 @@ namespace nordaria.Tests
             Assert.Equal("mkv", vod.Single(v => v.StreamId == "2002").ContainerExtension);
             Assert.Equal(new[] { "3001", "3002" }, series.Select(s => s.SeriesId));
             Assert.Equal("5", series[0].CategoryId);
+
+            // A password with characters that a query string reserves is sent escaped.
+            await Api.LoginAsync(Setup.PanelUrl, "guest", "p&ss=1");
+            Assert.Equal(3, (await Api.GetAllLiveStreamsForSyncAsync()).Count);
         }
 
         [Fact]

@@ -18,7 +18,8 @@ namespace nordaria.Tests
             {
                 Assert.Equal("Aktueller PIN", LocalizationService.Get("str_current_pin"));
                 Assert.Equal("API Error: {0}", LocalizationService.Get("str_api_error_desc"));
-                Assert.Equal("str_check_version_error", LocalizationService.Get("str_check_version_error"));
+                Assert.Equal("Fehler bei der Versionsprüfung:", LocalizationService.Get("str_check_version_error"));
+                Assert.Equal("str_no_such_text", LocalizationService.Get("str_no_such_text"));
             }
             finally { current.SetValue(null, "en"); }
         }

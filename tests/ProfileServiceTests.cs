@@ -22,6 +22,15 @@ namespace nordaria.Tests
 
             var read = new ProfileService().Data.Profiles.Find(p => p.Id == profile.Id)!;
             Assert.Equal(("Home", Setup.PanelUrl, "alice", "pa55-word"), (read.Name, read.ServerUrl, read.Username, read.Password));
+
+            // A credential that can't be decrypted leaves the list empty, but the file is kept.
+            File.WriteAllText(file[0], text.Replace("\"Password\": \"", "\"Password\": \"#"));
+            var unreadable = File.ReadAllText(file[0]);
+            var reloaded = new ProfileService();
+            reloaded.Save();
+            Assert.Empty(reloaded.Data.Profiles);
+            Assert.Equal(unreadable, File.ReadAllText(file[0] + ".bak"));
+            ProfileService.Instance.Save();
         }
 
         [Fact]

@@ -48,7 +48,7 @@ namespace nordaria.Services
         }
 
         private string ActionUrl(string action) =>
-            $"{CurrentUser!.LoginUrl}/player_api.php?username={CurrentUser.Username}&password={CurrentUser.Password}&action={action}";
+            $"{CurrentUser!.LoginUrl}/player_api.php?username={Uri.EscapeDataString(CurrentUser.Username ?? "")}&password={Uri.EscapeDataString(CurrentUser.Password ?? "")}&action={action}";
 
         private async Task<List<T>> GetListAsync<T>(string action)
         {

@@ -203,6 +203,8 @@ namespace nordaria.Services
                     SyncAllSeriesStreamsAsync(seriesCategories, 65, 90)
                 }).ConfigureAwait(false);
 
+                if (token.IsCancellationRequested) return false;
+
                 if (shouldSyncEpgToday)
                 {
                     // As on the cached path, the date is written before the fetch, so each day
@@ -222,6 +224,9 @@ namespace nordaria.Services
                         }, token);
                     }
                 }
+
+                // A run stopped during the guide is not stamped as synced either.
+                if (token.IsCancellationRequested) return false;
 
                 // Sync timestamp kaydet ve Yükleme tamamlandı olarak işaretle
                 await Application.Current.Dispatcher.InvokeAsync(() => {
@@ -275,7 +280,7 @@ namespace nordaria.Services
                 // makes the caller abort.
                 if (user == null) return new List<Category>();
 
-                var url = $"{user.LoginUrl}/player_api.php?username={user.Username}&password={user.Password}&action={action}";
+                var url = $"{user.LoginUrl}/player_api.php?username={Uri.EscapeDataString(user.Username ?? "")}&password={Uri.EscapeDataString(user.Password ?? "")}&action={action}";
                 var json = await ApiService.Instance.GetJsonAsync(url).ConfigureAwait(false);
                 var categories = JsonSerializer.Deserialize<List<Category>>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
@@ -339,7 +344,12 @@ namespace nordaria.Services
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // Live streams are required like their categories: a failed download or save fails
+                // the run, so LastDataSync is not stamped over a missing or partial live cache.
+                throw;
+            }
         }
 
         private async Task SyncAllVodStreamsAsync(List<Category> categories, int startProgress, int endProgress)
@@ -595,7 +605,7 @@ namespace nordaria.Services
             // 1. get_simple_data_table (base64 encoded but not encrypted)
             try
             {
-                var url = $"{loginUrl}/player_api.php?username={username}&password={password}&action=get_simple_data_table&stream_id={streamId}";
+                var url = $"{loginUrl}/player_api.php?username={Uri.EscapeDataString(username ?? "")}&password={Uri.EscapeDataString(password ?? "")}&action=get_simple_data_table&stream_id={streamId}";
                 // Any error on the first endpoint, HTTP or timeout, is swallowed so that the
                 // short-EPG request below is always tried.
                 var json = await client.GetStringAsync(url);
@@ -610,7 +620,7 @@ namespace nordaria.Services
                 {
                     // The fallback asks for at most 200 entries. Both endpoints go through the
                     // same parser.
-                    var url = $"{loginUrl}/player_api.php?username={username}&password={password}&action=get_short_epg&stream_id={streamId}&limit=200";
+                    var url = $"{loginUrl}/player_api.php?username={Uri.EscapeDataString(username ?? "")}&password={Uri.EscapeDataString(password ?? "")}&action=get_short_epg&stream_id={streamId}&limit=200";
                     var json = await client.GetStringAsync(url);
                     items = ParseEpgJson(json, streamId, shift);
                 }

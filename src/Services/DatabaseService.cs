@@ -16,6 +16,7 @@ namespace nordaria.Services
         private (string Query, DateTime Time, List<SearchResultItem> Results) _searchCache;
         private const int SEARCH_CACHE_SECONDS = 5;
         private string? _currentDbPath;
+        private readonly System.Threading.SemaphoreSlim _initLock = new(1, 1);
 
         public static DatabaseService Instance => _instance ?? (_instance = new DatabaseService());
 
@@ -64,13 +65,19 @@ namespace nordaria.Services
         public async Task InitializeAsync()
         {
             // This returns as soon as any connection exists, including a profile one, so it never
-            // switches a profile back to the shared file.
-            if (_database != null) return;
-            string oldDbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "drarodor.db3");
-            _currentDbPath = oldDbPath;
-            _database = new SQLiteAsyncConnection(oldDbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, storeDateTimeAsTicks: true);
-            await _database.EnableWriteAheadLoggingAsync();
-            await CreateTablesAsync();
+            // switches a profile back to the shared file. Calls that arrive while the first one
+            // creates the tables wait for it.
+            await _initLock.WaitAsync();
+            try
+            {
+                if (_database != null) return;
+                string oldDbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "drarodor.db3");
+                _currentDbPath = oldDbPath;
+                _database = new SQLiteAsyncConnection(oldDbPath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create, storeDateTimeAsTicks: true);
+                await _database.EnableWriteAheadLoggingAsync();
+                await CreateTablesAsync();
+            }
+            finally { _initLock.Release(); }
         }
 
         private async Task CreateTablesAsync()

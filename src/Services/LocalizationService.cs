@@ -39,9 +39,8 @@ public static class LocalizationService
     /// <summary>
     /// Fills one table per supported code. The tables do not all hold the same keys. The Turkish
     /// table has no "str_login_failed_check_info". The German table has no
-    /// "str_enable_auto_update", "str_update_time" or "str_api_error_desc". Only the Turkish and
-    /// Hungarian tables have "str_check_version_error". Get covers most of these gaps through its
-    /// English fallback. A key added only to a non-English table has no such fallback and comes
+    /// "str_enable_auto_update", "str_update_time" or "str_api_error_desc". Get covers these gaps
+    /// through its English fallback. A key added only to a non-English table has no such fallback and comes
     /// back as the key itself.
     /// </summary>
     private static void InitializeLanguages()
@@ -673,6 +672,8 @@ public static class LocalizationService
             { "str_live_indicator", "Live Now" },
             { "str_upcoming", "Upcoming" },
             { "str_watch_replay", "Watch Replay" },
+            { "str_check_version_error", "Version check error:" },
+            { "str_show_update_dialog_error", "Update dialog error:" },
             { "str_epg_timeshift", "EPG Timeshift" },
             { "str_epg_timeshift_desc", "If EPG times appear incorrect, you can apply an hourly shift here." },
 
@@ -952,6 +953,8 @@ public static class LocalizationService
             { "str_live_indicator", "Jetzt Live" },
             { "str_upcoming", "Demnächst" },
             { "str_watch_replay", "Wiederholen" },
+            { "str_check_version_error", "Fehler bei der Versionsprüfung:" },
+            { "str_show_update_dialog_error", "Fehler im Aktualisierungsdialog:" },
             { "str_epg_timeshift", "EPG Zeitverschiebung" },
             { "str_epg_timeshift_desc", "Wenn die EPG-Zeiten falsch angezeigt werden, können Sie hier eine stündliche Verschiebung anwenden." },
 
@@ -1367,7 +1370,8 @@ public static class LocalizationService
     /// <summary>
     /// Switches the active language and pushes its texts into Application.Current.Resources. An
     /// unknown code falls back to "en" rather than failing: SetLanguage("fr") and SetLanguage("TR")
-    /// both end up as English. A null code makes Dictionary.ContainsKey throw ArgumentNullException
+    /// both end up as English, or as the first remaining language once FilterLanguages removed
+    /// English. A null code makes Dictionary.ContainsKey throw ArgumentNullException
     /// before anything changes.
     /// </summary>
     public static void SetLanguage(string langCode)
@@ -1380,9 +1384,9 @@ public static class LocalizationService
         }
         else
         {
-            // This default only works while an "en" table exists, because
-            // UpdateApplicationResources then indexes _languages with it.
-            _currentLanguage = "en";
+            // English is the default while FilterLanguages has kept it; else the first remaining
+            // table, because UpdateApplicationResources indexes _languages with the code.
+            _currentLanguage = _languages.ContainsKey("en") ? "en" : _languages.Keys.First();
         }
         
         // This call runs even when the code did not change, so calling SetLanguage twice with the
@@ -1393,9 +1397,8 @@ public static class LocalizationService
     /// <summary>
     /// Copies every text of the active language into the application-wide ResourceDictionary under
     /// the same key. Resource lookups in the UI then pick up the new language. Keys only get
-    /// written and never removed. A key that exists in the previous language but not the new one
-    /// keeps its old text in the resources. For example, after switching from English to German,
-    /// "str_update_time" still shows the English text.
+    /// written and never removed. A key that another language has but the new one lacks gets the
+    /// text Get gives it (English, else the key), so no text of the previous language stays.
     /// </summary>
     private static void UpdateApplicationResources()
     {
@@ -1421,14 +1424,15 @@ public static class LocalizationService
                 Application.Current.Resources.Add(entry.Key, entry.Value);
             }
         }
+        foreach (var key in _languages.Values.SelectMany(d => d.Keys).Distinct().Where(k => !langDict.ContainsKey(k)))
+            Application.Current.Resources[key] = Get(key);
     }
 
     /// <summary>
     /// Looks up one text in three steps: the active language, then English, then the key itself. It
     /// never returns null for a non-null key. With German active, Get("str_api_error_desc") returns
-    /// "API Error: {0}" from the English table. With English active, Get("str_check_version_error")
-    /// returns "str_check_version_error", because only Turkish and Hungarian define it. Callers
-    /// that format placeholders such as {0} receive the text unformatted.
+    /// "API Error: {0}" from the English table. A key that no checked table defines comes back as
+    /// the key itself. Callers that format placeholders such as {0} receive the text unformatted.
     /// </summary>
     public static string Get(string key)
     {

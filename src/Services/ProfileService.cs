@@ -76,6 +76,9 @@ public class ProfileService
             }
             catch
             {
+                // The unreadable file is kept beside the new one, so the next Save does not wipe
+                // the stored profiles.
+                try { File.Copy(_filePath, _filePath + ".bak", true); } catch { }
                 Data = new ProfileData();
             }
         }

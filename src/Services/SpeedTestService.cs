@@ -113,9 +113,9 @@ public class SpeedTestService
 
             while (stopwatch.ElapsedMilliseconds < TEST_DURATION_MS)
             {
-                var content = new ByteArrayContent(data);
+                using var content = new ByteArrayContent(data);
                 var chunkStopwatch = Stopwatch.StartNew();
-                var response = await client.PostAsync(UPLOAD_URL, content);
+                using var response = await client.PostAsync(UPLOAD_URL, content);
                 chunkStopwatch.Stop();
 
                 if (response.IsSuccessStatusCode)

@@ -52,7 +52,9 @@ namespace nordaria.Services
                     os = Environment.OSVersion.ToString(),
                     machine_name = Environment.MachineName,
                     username = ApiService.Instance?.CurrentUser?.Username ?? "Anonymous",
-                    playlist_url = ApiService.Instance?.CurrentUser?.LoginUrl ?? "N/A",
+                    // Only the panel's host is sent: the address a user enters may carry the account's
+                    // user name and password.
+                    playlist_url = Uri.TryCreate(ApiService.Instance?.CurrentUser?.LoginUrl, UriKind.Absolute, out var panel) ? panel.Host : "N/A",
                     error_message = ex.Message,
                     stack_trace = ex.StackTrace ?? "No stack trace",
                     context = context,
