@@ -25,7 +25,7 @@ namespace nordaria.Services
         public List<string> HiddenCategories { get; set; } = new List<string>();
         public List<string> LockedCategories { get; set; } = new List<string>();
         public string ParentalPin { get; set; } = "";
-        public string MasterPin { get; set; } = "6565";
+        public string MasterPin { get; set; } = "";
         public Dictionary<string, ProfileParentalSettings> ProfileParentalControl { get; set; } = new Dictionary<string, ProfileParentalSettings>();
         public string Language { get; set; } = "tr";
         public string AutoUpdateTime { get; set; } = "04:00";

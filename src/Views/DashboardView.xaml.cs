@@ -23,9 +23,16 @@ namespace nordaria.Views
 
         private void DashboardView_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Only the EPG handler is detached here. The VPN, window and escape handlers stay
-            // attached after unload and are deduplicated on the next load.
+            // The handlers on longer-lived objects are detached and the clock stops, so a page left
+            // behind is not kept alive; Page_Loaded attaches them again and restarts the clock.
             DataSyncService.Instance.DetailStatusChanged -= OnEpgDetailStatusChanged;
+            nordaria.Services.VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
+            if (Application.Current.MainWindow is MainWindow mainWin)
+            {
+                mainWin.StateChanged -= Window_StateChanged;
+                mainWin.OnGlobalEscapePressed -= MainWindow_OnGlobalEscapePressed;
+            }
+            _timer?.Stop();
         }
         
         private async void Page_Loaded(object sender, RoutedEventArgs e)
@@ -36,6 +43,7 @@ namespace nordaria.Views
             {
                 NavigationService.RemoveBackEntry();
             }
+            _timer?.Start();
 
             // Önce çık, sonra abone ol (çift aboneliği önler)
             nordaria.Services.VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
@@ -299,7 +307,7 @@ namespace nordaria.Views
 
         /// <summary>
         /// Ticks every second on the UI thread. The first call fills the clock at once, before the
-        /// first tick. Logout stops the timer.
+        /// first tick. Leaving the page stops the timer, and coming back starts it again.
         /// </summary>
         private void StartClock()
         {
@@ -642,6 +650,8 @@ namespace nordaria.Views
                 // Normal Lokal Arama
                 results = await DatabaseService.Instance.SearchGlobalAsync(query);
             }
+            // A search overtaken by newer typing leaves the list to the newer one.
+            if (query != GlobalSearchBox.Text.Trim()) return;
 
             if (results != null && results.Count > 0)
             {

@@ -62,10 +62,11 @@ namespace nordaria.Views
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
+            // The lists stay null until loading finishes. Saving waits for all three, so the
+            // hidden and locked entries of a tab not yet loaded are not dropped.
+            if (_liveItems == null || _movieItems == null || _seriesItems == null) return;
             var newHiddenList = new System.Collections.Generic.List<string>();
             var newLockedList = new System.Collections.Generic.List<string>();
-            // The lists stay null until loading finishes; saving before then writes only the tabs
-            // already loaded.
             if (_liveItems != null)
             {
                 newHiddenList.AddRange(_liveItems.Where(x => !x.IsVisible).Select(x => x.CategoryId));

@@ -57,16 +57,16 @@ namespace nordaria.Views
             Show(message, title, true, owner);
 
         public static void ShowMessage(string message, string title, Window owner, double width, double height) => 
-            Show(message, title, false, owner);
+            Show(message, title, false, owner, width, height);
 
         public static void ShowError(string message, string title, Window owner, double width, double height) => 
-            Show(message, title, false, owner);
+            Show(message, title, false, owner, width, height);
             
         public static bool ShowQuestion(string message, string title, Window owner, double width, double height) => 
-            Show(message, title, true, owner);
+            Show(message, title, true, owner, width, height);
 
 
-        private static bool Show(string message, string title, bool isQuestion, Window owner)
+        private static bool Show(string message, string title, bool isQuestion, Window owner, double width = 0, double height = 0)
         {
             if (owner == null)
             {
@@ -77,6 +77,13 @@ namespace nordaria.Views
             }
 
             var dlg = new ModernDialog(message, title, isQuestion);
+            // A given size replaces the fit to the content.
+            if (width > 0)
+            {
+                dlg.SizeToContent = SizeToContent.Manual;
+                dlg.Width = width;
+                dlg.Height = height;
+            }
             // With no owner, the dialog opens at the default startup location instead of centring.
             if (owner != null)
             {

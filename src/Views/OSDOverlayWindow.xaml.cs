@@ -181,12 +181,13 @@ namespace nordaria.Views
 
         private void HideTimer_Tick(object sender, EventArgs e)
         {
+            // Stopped first, so the new countdown that FadeOut starts over a panel keeps running.
+            _hideTimer.Stop();
             // Automatically hide overlay if user isn't doing anything, window is visible, and NOT in menu mode, and NOT loading
             if (!_isUserDraggingSlider && !_isSelectionMode && !_isMediaInfoMode && !_isLoading && IsVisible)
             {
                 FadeOut();
             }
-            _hideTimer.Stop();
         }
 
         private void ResetHideTimer()
@@ -263,9 +264,9 @@ namespace nordaria.Views
 
         public void FadeIn()
         {
-            ResetHideTimer();
-            
+            // The countdown starts after Show, because ResetHideTimer starts it only while visible.
             if (!IsVisible) Show();
+            ResetHideTimer();
             Opacity = 1; // Keep main window 100%
             
             if (ControlsLayer != null)
@@ -283,10 +284,9 @@ namespace nordaria.Views
 
         public void ShowControlsImmediate()
         {
-            ResetHideTimer();
-            
             // Set main opacity
             if (!IsVisible) Show();
+            ResetHideTimer();
             Opacity = 1;
 
             // Set layer opacity directly (100%)

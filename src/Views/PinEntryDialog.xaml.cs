@@ -121,8 +121,9 @@ namespace nordaria.Views
                 return;
             }
 
-			string correctMasterPin = ConfigService.Instance.Settings.MasterPin ?? "6565";
-			if (master != correctMasterPin)
+			// Only a master PIN set in the settings resets the PIN; with none there is no reset code.
+			string correctMasterPin = ConfigService.Instance.Settings.MasterPin;
+			if (string.IsNullOrEmpty(correctMasterPin) || master != correctMasterPin)
 			{
 				ErrorText.Text = App.GetResourceString("str_wrong_master_pin");
 				ErrorText.Visibility = Visibility.Visible;

@@ -29,6 +29,9 @@ namespace nordaria.Views
         {
             InitializeComponent();
             StartClock();
+            // The clock stops while another page is shown and starts again on the way back.
+            Loaded += (s, e) => _clockTimer?.Start();
+            Unloaded += (s, e) => _clockTimer?.Stop();
             SetupSearchBox();
             // This runs without being awaited, so the constructor returns before the categories
             // arrive and the sidebar shows its loading text meanwhile.
@@ -160,91 +163,107 @@ namespace nordaria.Views
                 // Scroll to top when loading new category
                 SeriesScrollViewer.ScrollToTop();
 
-                if (category.CategoryId == "favorites")
+                try
                 {
-                    ContentLoading.Visibility = Visibility.Visible;
-                    var favs = await DatabaseService.Instance.GetFavoritesAsync("series");
-                    _allSeries = favs.Select(f => new SeriesStream {
-                        SeriesId = f.StreamId,
-                        Name = f.Name,
-                        Cover = f.Image,
-                        CategoryId = f.CategoryId,
-                        LastModified = f.AddedDate.Ticks.ToString() // SORTING BY ADDED DATE by default
-                    }).ToList();
-                    ContentLoading.Visibility = Visibility.Collapsed;
-                    ApplyFilters();
-                    return;
-                }
-
-                if (category.CategoryId == "history")
-                {
-                    ClearHistoryButton.Visibility = Visibility.Visible;
-                    ContentLoading.Visibility = Visibility.Visible;
-                    var history = await DatabaseService.Instance.GetHistoryAsync("series");
-                    // Keeps one entry per SeriesId, the most recently watched, so a series with
-                    // several watched episodes shows once.
-                    var seriesMap = history.Where(h => !string.IsNullOrEmpty(h.SeriesId))
-                        .GroupBy(h => h.SeriesId)
-                        .Select(g => g.OrderByDescending(x => x.LastWatched).First())
-                        .ToList();
-                    
-                    // Entries without a SeriesId are not grouped; each is appended after the
-                    // grouped series, but the later sort still reorders them.
-                    var nonSeriesHistory = history.Where(h => string.IsNullOrEmpty(h.SeriesId)).ToList();
-                    seriesMap.AddRange(nonSeriesHistory);
-
-                    _allSeries = seriesMap.Select(h => {
-                        var name = h.Name;
-                        // Remove the episode suffix starting at the last " - E"
-                        if (name.Contains(" - E")) 
-                        {
-                            // Only the last " - E" is cut, so "Show - Extra - E05" becomes "Show -
-                            // Extra".
-                            name = name.Substring(0, name.LastIndexOf(" - E"));
-                        }
-                        
-                        // History entries without a SeriesId use their StreamId so the detail view
-                        // still receives an id.
-                        return new SeriesStream {
-                            SeriesId = h.SeriesId ?? h.StreamId,
-                            Name = name,
-                            Cover = h.Image,
-                            LastModified = h.LastWatched.Ticks.ToString() // SORTING BY WATCHED DATE by default
-                        };
-                    }).ToList();
-
-                    ContentLoading.Visibility = Visibility.Collapsed;
-                    ApplyFilters();
-                    return;
-                }
-
-                if (category.CategoryId == "all")
-                {
-                    ContentLoading.Visibility = Visibility.Visible;
-                    var all = await DatabaseService.Instance.GetSeriesStreamsAsync(null);
-                    
-                    // Series whose category is restricted are left out of "all", so locked content
-                    // cannot be reached by bypassing its category.
-                    _allSeries = all
-                        .Where(s => !SecurityService.IsCategoryRestricted(s.CategoryId))
-                        .Select(s => new SeriesStream {
-                            SeriesId = s.SeriesId,
-                            Name = s.Name,
-                            Cover = s.Cover,
-                            CategoryId = s.CategoryId,
-                            LastModified = s.LastModified
+                    if (category.CategoryId == "favorites")
+                    {
+                        ContentLoading.Visibility = Visibility.Visible;
+                        var favs = await DatabaseService.Instance.GetFavoritesAsync("series");
+                        // A load overtaken by another category's selection leaves the grid to that one.
+                        if (_currentCategoryId != category.CategoryId) return;
+                        // As in "all", series of restricted categories are left out.
+                        _allSeries = favs.Where(f => !SecurityService.IsCategoryRestricted(f.CategoryId)).Select(f => new SeriesStream {
+                            SeriesId = f.StreamId,
+                            Name = f.Name,
+                            Cover = f.Image,
+                            CategoryId = f.CategoryId,
+                            LastModified = f.AddedDate.Ticks.ToString() // SORTING BY ADDED DATE by default
                         }).ToList();
+                        ContentLoading.Visibility = Visibility.Collapsed;
+                        ApplyFilters();
+                        return;
+                    }
+
+                    if (category.CategoryId == "history")
+                    {
+                        ClearHistoryButton.Visibility = Visibility.Visible;
+                        ContentLoading.Visibility = Visibility.Visible;
+                        var history = await DatabaseService.Instance.GetHistoryAsync("series");
+                        if (_currentCategoryId != category.CategoryId) return;
+                        history = history.Where(h => !SecurityService.IsCategoryRestricted(h.CategoryId)).ToList();
+                        // Keeps one entry per SeriesId, the most recently watched, so a series with
+                        // several watched episodes shows once.
+                        var seriesMap = history.Where(h => !string.IsNullOrEmpty(h.SeriesId))
+                            .GroupBy(h => h.SeriesId)
+                            .Select(g => g.OrderByDescending(x => x.LastWatched).First())
+                            .ToList();
                     
+                        // Entries without a SeriesId are not grouped; each is appended after the
+                        // grouped series, but the later sort still reorders them.
+                        var nonSeriesHistory = history.Where(h => string.IsNullOrEmpty(h.SeriesId)).ToList();
+                        seriesMap.AddRange(nonSeriesHistory);
+
+                        _allSeries = seriesMap.Select(h => {
+                            var name = h.Name;
+                            // Remove the episode suffix starting at the last " - E"
+                            if (name.Contains(" - E")) 
+                            {
+                                // Only the last " - E" is cut, so "Show - Extra - E05" becomes "Show -
+                                // Extra".
+                                name = name.Substring(0, name.LastIndexOf(" - E"));
+                            }
+                        
+                            // History entries without a SeriesId use their StreamId so the detail view
+                            // still receives an id.
+                            return new SeriesStream {
+                                SeriesId = string.IsNullOrEmpty(h.SeriesId) ? h.StreamId : h.SeriesId,
+                                Name = name,
+                                Cover = h.Image,
+                                LastModified = h.LastWatched.Ticks.ToString() // SORTING BY WATCHED DATE by default
+                            };
+                        }).ToList();
+
+                        ContentLoading.Visibility = Visibility.Collapsed;
+                        ApplyFilters();
+                        return;
+                    }
+
+                    if (category.CategoryId == "all")
+                    {
+                        ContentLoading.Visibility = Visibility.Visible;
+                        var all = await DatabaseService.Instance.GetSeriesStreamsAsync(null);
+                        if (_currentCategoryId != category.CategoryId) return;
+                    
+                        // Series whose category is restricted are left out of "all", so locked content
+                        // cannot be reached by bypassing its category.
+                        _allSeries = all
+                            .Where(s => !SecurityService.IsCategoryRestricted(s.CategoryId))
+                            .Select(s => new SeriesStream {
+                                SeriesId = s.SeriesId,
+                                Name = s.Name,
+                                Cover = s.Cover,
+                                CategoryId = s.CategoryId,
+                                LastModified = s.LastModified
+                            }).ToList();
+                    
+                        ContentLoading.Visibility = Visibility.Collapsed;
+                        ApplyFilters();
+                        return;
+                    }
+
+                    ContentLoading.Visibility = Visibility.Visible;
+                    var series = await ApiService.Instance.GetSeriesStreamsAsync(_currentCategoryId);
+                    if (_currentCategoryId != category.CategoryId) return;
+                    _allSeries = series;
                     ContentLoading.Visibility = Visibility.Collapsed;
+
                     ApplyFilters();
-                    return;
                 }
-
-                ContentLoading.Visibility = Visibility.Visible;
-                _allSeries = await ApiService.Instance.GetSeriesStreamsAsync(_currentCategoryId);
-                ContentLoading.Visibility = Visibility.Collapsed;
-
-                ApplyFilters();
+                catch (Exception ex)
+                {
+                    ContentLoading.Visibility = Visibility.Collapsed;
+                    ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), Window.GetWindow(this));
+                }
             }
         }
 

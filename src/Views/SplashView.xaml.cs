@@ -148,16 +148,22 @@ namespace nordaria.Views
                             // The sync runs on a thread-pool thread so the UI thread stays free to
                             // animate the bar. Because of this, the event handlers below are
                             // called off the UI thread.
-                            bool syncSuccess = await Task.Run(() =>
-                                DataSyncService.Instance.SyncAllDataAsync(forceRefresh: true)
-                            );
-
-                            // DataSyncService is a shared instance. Without unsubscribing, it
-                            // would keep this page alive and keep calling these handlers during
-                            // later syncs.
-                            DataSyncService.Instance.StatusChanged -= OnStatusChanged;
-                            DataSyncService.Instance.ProgressChanged -= OnProgressChanged;
-                            DataSyncService.Instance.DetailStatusChanged -= OnDetailStatusChanged;
+                            bool syncSuccess;
+                            try
+                            {
+                                syncSuccess = await Task.Run(() =>
+                                    DataSyncService.Instance.SyncAllDataAsync(forceRefresh: true)
+                                );
+                            }
+                            finally
+                            {
+                                // DataSyncService is a shared instance. Without unsubscribing, also
+                                // when the sync throws, it would keep this page alive and keep
+                                // calling these handlers during later syncs.
+                                DataSyncService.Instance.StatusChanged -= OnStatusChanged;
+                                DataSyncService.Instance.ProgressChanged -= OnProgressChanged;
+                                DataSyncService.Instance.DetailStatusChanged -= OnDetailStatusChanged;
+                            }
 
                             if (syncSuccess)
                             {

@@ -26,6 +26,9 @@ namespace nordaria.Views
         {
             InitializeComponent();
             StartClock();
+            // The clock stops while another page is shown and starts again on the way back.
+            Loaded += (s, e) => _clockTimer?.Start();
+            Unloaded += (s, e) => _clockTimer?.Stop();
             SetupSearchBox();
             LoadCategories();
             ShowEmptyState();
@@ -172,62 +175,77 @@ namespace nordaria.Views
             MoviesGrid.ItemsSource = null;
             ((System.Windows.UIElement)EmptyState).Visibility = (System.Windows.Visibility)2;
             MoviesScrollViewer.ScrollToTop();
-            if (selectedCategory.CategoryId == "favorites")
+            try
             {
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                // Favourites and history hold only a few fields, so they are mapped to VodStream
-                // to reuse the same grid and filters. The stored date ticks become Added, which
-                // the newest-first sort uses.
-                System.Collections.Generic.List<nordaria.Services.FavoriteItem> favs = await nordaria.Services.DatabaseService.Instance.GetFavoritesAsync("movie");
-                _allMovies = favs.Select((nordaria.Services.FavoriteItem f) => new nordaria.Models.VodStream
+                if (selectedCategory.CategoryId == "favorites")
                 {
-                    StreamId = f.StreamId,
-                    Name = f.Name,
-                    StreamIcon = f.Image,
-                    CategoryId = f.CategoryId,
-                    Added = f.AddedDate.Ticks.ToString()
-                }).ToList();
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
-                ApplyFilters();
-            }
-            else if (selectedCategory.CategoryId == "history")
-            {
-                ((System.Windows.UIElement)ClearHistoryButton).Visibility = (System.Windows.Visibility)0;
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                System.Collections.Generic.List<nordaria.Services.PlaybackHistory> history = await nordaria.Services.DatabaseService.Instance.GetHistoryAsync("movie");
-                _allMovies = history.Select((nordaria.Services.PlaybackHistory h) => new nordaria.Models.VodStream
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
+                    // Favourites and history hold only a few fields, so they are mapped to VodStream
+                    // to reuse the same grid and filters. The stored date ticks become Added, which
+                    // the newest-first sort uses.
+                    System.Collections.Generic.List<nordaria.Services.FavoriteItem> favs = await nordaria.Services.DatabaseService.Instance.GetFavoritesAsync("movie");
+                    // A load overtaken by another category's selection leaves the grid to that one.
+                    if (_currentCategoryId != selectedCategory.CategoryId) return;
+                    // As in "all", movies of restricted categories are left out.
+                    _allMovies = favs.Where((nordaria.Services.FavoriteItem f) => !nordaria.Services.SecurityService.IsCategoryRestricted(f.CategoryId)).Select((nordaria.Services.FavoriteItem f) => new nordaria.Models.VodStream
+                    {
+                        StreamId = f.StreamId,
+                        Name = f.Name,
+                        StreamIcon = f.Image,
+                        CategoryId = f.CategoryId,
+                        Added = f.AddedDate.Ticks.ToString()
+                    }).ToList();
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ApplyFilters();
+                }
+                else if (selectedCategory.CategoryId == "history")
                 {
-                    StreamId = h.StreamId,
-                    Name = h.Name,
-                    StreamIcon = h.Image,
-                    Added = h.LastWatched.Ticks.ToString()
-                }).ToList();
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
-                ApplyFilters();
-            }
-            else if (selectedCategory.CategoryId == "all")
-            {
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                System.Collections.Generic.List<nordaria.Models.CachedVodStream> streams = await nordaria.Services.DatabaseService.Instance.GetVodStreamsAsync(null);
-                // The "all" view has no PIN prompt of its own, so movies from restricted
-                // categories are left out here.
-                _allMovies = streams.Where((nordaria.Models.CachedVodStream m) => !nordaria.Services.SecurityService.IsCategoryRestricted(m.CategoryId)).Select((nordaria.Models.CachedVodStream m) => new nordaria.Models.VodStream
+                    ((System.Windows.UIElement)ClearHistoryButton).Visibility = (System.Windows.Visibility)0;
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
+                    System.Collections.Generic.List<nordaria.Services.PlaybackHistory> history = await nordaria.Services.DatabaseService.Instance.GetHistoryAsync("movie");
+                    if (_currentCategoryId != selectedCategory.CategoryId) return;
+                    _allMovies = history.Where((nordaria.Services.PlaybackHistory h) => !nordaria.Services.SecurityService.IsCategoryRestricted(h.CategoryId)).Select((nordaria.Services.PlaybackHistory h) => new nordaria.Models.VodStream
+                    {
+                        StreamId = h.StreamId,
+                        Name = h.Name,
+                        StreamIcon = h.Image,
+                        Added = h.LastWatched.Ticks.ToString()
+                    }).ToList();
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ApplyFilters();
+                }
+                else if (selectedCategory.CategoryId == "all")
                 {
-                    StreamId = m.StreamId,
-                    Name = m.Name,
-                    StreamIcon = m.StreamIcon,
-                    CategoryId = m.CategoryId,
-                    Added = m.Added
-                }).ToList();
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
-                ApplyFilters();
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
+                    System.Collections.Generic.List<nordaria.Models.CachedVodStream> streams = await nordaria.Services.DatabaseService.Instance.GetVodStreamsAsync(null);
+                    if (_currentCategoryId != selectedCategory.CategoryId) return;
+                    // The "all" view has no PIN prompt of its own, so movies from restricted
+                    // categories are left out here.
+                    _allMovies = streams.Where((nordaria.Models.CachedVodStream m) => !nordaria.Services.SecurityService.IsCategoryRestricted(m.CategoryId)).Select((nordaria.Models.CachedVodStream m) => new nordaria.Models.VodStream
+                    {
+                        StreamId = m.StreamId,
+                        Name = m.Name,
+                        StreamIcon = m.StreamIcon,
+                        CategoryId = m.CategoryId,
+                        Added = m.Added
+                    }).ToList();
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ApplyFilters();
+                }
+                else
+                {
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
+                    System.Collections.Generic.List<nordaria.Models.VodStream> movies = await nordaria.Services.ApiService.Instance.GetVodStreamsAsync(_currentCategoryId);
+                    if (_currentCategoryId != selectedCategory.CategoryId) return;
+                    _allMovies = movies;
+                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ApplyFilters();
+                }
             }
-            else
+            catch (System.Exception ex)
             {
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                _allMovies = await nordaria.Services.ApiService.Instance.GetVodStreamsAsync(_currentCategoryId);
                 ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
-                ApplyFilters();
+                ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), System.Windows.Window.GetWindow(this));
             }
         }
         private void ContentSearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
