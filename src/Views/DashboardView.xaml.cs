@@ -876,8 +876,10 @@ namespace nordaria.Views
                      .Select(g => g.OrderByDescending(x => x.LastWatched).First())
                      .ToList();
                  
-                 // Up to 5 items of movies and series together, newest first.
+                 // Up to 5 items of movies and series together, newest first, leaving out those of
+                 // restricted categories as the lists do.
                  var mixed = movies.Concat(groupedSeries)
+                                   .Where(x => !SecurityService.IsCategoryRestricted(x.CategoryId))
                                    .OrderByDescending(x => x.LastWatched)
                                    .Take(5)
                                    .ToList();
