@@ -1,21 +1,27 @@
 #pragma warning disable CS1591
 
+using nordaria.Models;
+using nordaria.Services;
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace nordaria.Views
 {
-    public partial class MoviesView : System.Windows.Controls.Page
+    public partial class MoviesView : Page
     {
         private System.Windows.Threading.DispatcherTimer _clockTimer;
-        private System.Collections.Generic.List<nordaria.Models.Category> _allCategories;
-        private System.Collections.Generic.List<nordaria.Models.VodStream> _allMovies;
-        private System.Collections.Generic.List<nordaria.Models.VodStream> _displayedMovies;
+        private List<Category> _allCategories;
+        private List<VodStream> _allMovies;
+        private List<VodStream> _displayedMovies;
         private int _currentPage;
         private const int PAGE_SIZE = 30;
         private bool _isLoading;
         private string _currentCategoryId;
         private bool _isInternalSelection;
-        private System.Collections.Generic.List<nordaria.Models.VodStream> _filteredMovies;
+        private List<VodStream> _filteredMovies;
         private string _searchQuery = "";
         private string _sortOrder = "DateDesc";
         /// <summary>
@@ -35,44 +41,44 @@ namespace nordaria.Views
         }
         private void SetupSearchBox()
         {
-            ((System.Windows.Controls.Primitives.TextBoxBase)SearchBox).TextChanged += new System.Windows.Controls.TextChangedEventHandler(delegate (object s, System.Windows.Controls.TextChangedEventArgs e)
+            SearchBox.TextChanged += (s, e) =>
             {
-                ((System.Windows.UIElement)SearchPlaceholder).Visibility = (string.IsNullOrEmpty(SearchBox.Text) ? ((System.Windows.Visibility)0) : ((System.Windows.Visibility)2));
-            });
+                SearchPlaceholder.Visibility = string.IsNullOrEmpty(SearchBox.Text) ? Visibility.Visible : Visibility.Collapsed;
+            };
         }
         private void StartClock()
         {
             _clockTimer = new System.Windows.Threading.DispatcherTimer();
-            _clockTimer.Interval = System.TimeSpan.FromSeconds(1.0);
-            _clockTimer.Tick += new System.EventHandler(delegate (object s, System.EventArgs e)
+            _clockTimer.Interval = TimeSpan.FromSeconds(1.0);
+            _clockTimer.Tick += (s, e) =>
             {
-                nordaria.Services.AppSettings settings = nordaria.Services.ConfigService.Instance.Settings;
+                var settings = ConfigService.Instance.Settings;
                 // When there are no settings, the clock uses the 12-hour format.
                 string format = ((settings != null && settings.Is24HourFormat) ? "HH:mm" : "hh:mm tt");
-                TimeText.Text = System.DateTime.Now.ToString(format);
-            });
+                TimeText.Text = DateTime.Now.ToString(format);
+            };
             _clockTimer.Start();
-            TimeText.Text = System.DateTime.Now.ToString("HH:mm");
+            TimeText.Text = DateTime.Now.ToString("HH:mm");
         }
         private async void LoadCategories()
         {
-            ((System.Windows.UIElement)SidebarLoading).Visibility = (System.Windows.Visibility)0;
+            SidebarLoading.Visibility = Visibility.Visible;
             try
             {
-                _allCategories = await nordaria.Services.ApiService.Instance.GetVodCategoriesAsync();
-                System.Collections.Generic.List<nordaria.Models.Category> list = new System.Collections.Generic.List<nordaria.Models.Category>
+                _allCategories = await ApiService.Instance.GetVodCategoriesAsync();
+                var fullCategories = new List<Category>
                 {
-                    new nordaria.Models.Category
+                    new Category
                     {
                         CategoryId = "favorites",
                         CategoryName = "⭐ " + App.GetResourceString("str_favorites")
                     },
-                    new nordaria.Models.Category
+                    new Category
                     {
                         CategoryId = "history",
                         CategoryName = "🕒 " + App.GetResourceString("str_history")
                     },
-                    new nordaria.Models.Category
+                    new Category
                     {
                         CategoryId = "all",
                         CategoryName = "🎬 " + App.GetResourceString("str_all_movies")
@@ -81,20 +87,20 @@ namespace nordaria.Views
                 // A null category result still leaves the three built-in entries.
                 if (_allCategories != null)
                 {
-                    list.AddRange(_allCategories);
+                    fullCategories.AddRange(_allCategories);
                 }
-                ((System.Windows.Controls.ItemsControl)CategoryList).ItemsSource = list;
+                CategoryList.ItemsSource = fullCategories;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), System.Windows.Window.GetWindow(this));
+                ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), Window.GetWindow(this));
             }
             finally
             {
-                ((System.Windows.UIElement)SidebarLoading).Visibility = (System.Windows.Visibility)2;
+                SidebarLoading.Visibility = Visibility.Collapsed;
             }
         }
-        private void SearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             string searchText = SearchBox.Text.ToLowerInvariant().Trim();
             // Categories have not loaded yet, so there is nothing to filter.
@@ -104,61 +110,61 @@ namespace nordaria.Views
             }
             if (string.IsNullOrEmpty(searchText))
             {
-                nordaria.Models.Category item = new nordaria.Models.Category
+                var favoritesCategory = new Category
                 {
                     CategoryId = "favorites",
                     CategoryName = "⭐ " + App.GetResourceString("str_favorites")
                 };
-                System.Collections.Generic.List<nordaria.Models.Category> list = new System.Collections.Generic.List<nordaria.Models.Category>
+                var fullCategories = new List<Category>
                 {
-                    item,
-                    new nordaria.Models.Category
+                    favoritesCategory,
+                    new Category
                     {
                         CategoryId = "history",
                         CategoryName = "🕒 " + App.GetResourceString("str_history")
                     },
-                    new nordaria.Models.Category
+                    new Category
                     {
                         CategoryId = "all",
                         CategoryName = "🎬 " + App.GetResourceString("str_all_movies")
                     }
                 };
-                list.AddRange(_allCategories);
-                ((System.Windows.Controls.ItemsControl)CategoryList).ItemsSource = list;
+                fullCategories.AddRange(_allCategories);
+                CategoryList.ItemsSource = fullCategories;
             }
             else
             {
                 // While a search is active, only real categories are matched. The favourites,
                 // history and all entries are hidden.
-                System.Collections.Generic.List<nordaria.Models.Category> value = _allCategories.Where((nordaria.Models.Category c) => c.CategoryName != null && c.CategoryName.ToLowerInvariant().Contains(searchText)).ToList();
-                ((System.Windows.Controls.ItemsControl)CategoryList).ItemsSource = value;
+                var filtered = _allCategories.Where(c => c.CategoryName != null && c.CategoryName.ToLowerInvariant().Contains(searchText)).ToList();
+                CategoryList.ItemsSource = filtered;
             }
         }
-        private async void CategoryList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private async void CategoryList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_isInternalSelection)
             {
                 return;
             }
-            nordaria.Models.Category selectedCategory = ((System.Windows.Controls.Primitives.Selector)CategoryList).SelectedItem as nordaria.Models.Category;
+            var selectedCategory = CategoryList.SelectedItem as Category;
             if (selectedCategory == null)
             {
                 return;
             }
             // The PIN is asked only for locked categories. If it is refused, the selection goes
             // back to the previous item, or to nothing, and no movies load.
-            if (nordaria.Services.SecurityService.IsCategoryLocked(selectedCategory.CategoryId) && !nordaria.Services.SecurityService.VerifyParentalPin(System.Windows.Window.GetWindow(this)))
+            if (SecurityService.IsCategoryLocked(selectedCategory.CategoryId) && !SecurityService.VerifyParentalPin(Window.GetWindow(this)))
             {
                 // Setting the selection back raises SelectionChanged again. This flag makes that
                 // nested call return at once, so the PIN prompt does not open a second time.
                 _isInternalSelection = true;
                 if (e != null && e.RemovedItems.Count > 0)
                 {
-                    ((System.Windows.Controls.Primitives.Selector)CategoryList).SelectedItem = e.RemovedItems[0];
+                    CategoryList.SelectedItem = e.RemovedItems[0];
                 }
                 else
                 {
-                    ((System.Windows.Controls.Primitives.Selector)CategoryList).SelectedIndex = -1;
+                    CategoryList.SelectedIndex = -1;
                 }
                 _isInternalSelection = false;
                 return;
@@ -167,27 +173,27 @@ namespace nordaria.Views
             // Removes the icon prefixes added to the built-in entries, so the title shows only the
             // name.
             SelectedCategoryTitle.Text = selectedCategory.CategoryName.Replace("⭐ ", "").Replace("🕒 ", "").Replace("🎬 ", "");
-            ((System.Windows.UIElement)ClearHistoryButton).Visibility = (System.Windows.Visibility)2;
+            ClearHistoryButton.Visibility = Visibility.Collapsed;
             _currentPage = 0;
             // Clears the previous category's grid before the new data arrives, so old movies are
             // not shown under the new title.
-            _displayedMovies = new System.Collections.Generic.List<nordaria.Models.VodStream>();
+            _displayedMovies = new List<VodStream>();
             MoviesGrid.ItemsSource = null;
-            ((System.Windows.UIElement)EmptyState).Visibility = (System.Windows.Visibility)2;
+            EmptyState.Visibility = Visibility.Collapsed;
             MoviesScrollViewer.ScrollToTop();
             try
             {
                 if (selectedCategory.CategoryId == "favorites")
                 {
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
+                    ContentLoading.Visibility = Visibility.Visible;
                     // Favourites and history hold only a few fields, so they are mapped to VodStream
                     // to reuse the same grid and filters. The stored date ticks become Added, which
                     // the newest-first sort uses.
-                    System.Collections.Generic.List<nordaria.Services.FavoriteItem> favs = await nordaria.Services.DatabaseService.Instance.GetFavoritesAsync("movie");
+                    var favs = await DatabaseService.Instance.GetFavoritesAsync("movie");
                     // A load overtaken by another category's selection leaves the grid to that one.
                     if (_currentCategoryId != selectedCategory.CategoryId) return;
                     // As in "all", movies of restricted categories are left out.
-                    _allMovies = favs.Where((nordaria.Services.FavoriteItem f) => !nordaria.Services.SecurityService.IsCategoryRestricted(f.CategoryId)).Select((nordaria.Services.FavoriteItem f) => new nordaria.Models.VodStream
+                    _allMovies = favs.Where(f => !SecurityService.IsCategoryRestricted(f.CategoryId)).Select(f => new VodStream
                     {
                         StreamId = f.StreamId,
                         Name = f.Name,
@@ -195,33 +201,33 @@ namespace nordaria.Views
                         CategoryId = f.CategoryId,
                         Added = f.AddedDate.Ticks.ToString()
                     }).ToList();
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ContentLoading.Visibility = Visibility.Collapsed;
                     ApplyFilters();
                 }
                 else if (selectedCategory.CategoryId == "history")
                 {
-                    ((System.Windows.UIElement)ClearHistoryButton).Visibility = (System.Windows.Visibility)0;
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                    System.Collections.Generic.List<nordaria.Services.PlaybackHistory> history = await nordaria.Services.DatabaseService.Instance.GetHistoryAsync("movie");
+                    ClearHistoryButton.Visibility = Visibility.Visible;
+                    ContentLoading.Visibility = Visibility.Visible;
+                    var history = await DatabaseService.Instance.GetHistoryAsync("movie");
                     if (_currentCategoryId != selectedCategory.CategoryId) return;
-                    _allMovies = history.Where((nordaria.Services.PlaybackHistory h) => !nordaria.Services.SecurityService.IsCategoryRestricted(h.CategoryId)).Select((nordaria.Services.PlaybackHistory h) => new nordaria.Models.VodStream
+                    _allMovies = history.Where(h => !SecurityService.IsCategoryRestricted(h.CategoryId)).Select(h => new VodStream
                     {
                         StreamId = h.StreamId,
                         Name = h.Name,
                         StreamIcon = h.Image,
                         Added = h.LastWatched.Ticks.ToString()
                     }).ToList();
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ContentLoading.Visibility = Visibility.Collapsed;
                     ApplyFilters();
                 }
                 else if (selectedCategory.CategoryId == "all")
                 {
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                    System.Collections.Generic.List<nordaria.Models.CachedVodStream> streams = await nordaria.Services.DatabaseService.Instance.GetVodStreamsAsync(null);
+                    ContentLoading.Visibility = Visibility.Visible;
+                    var streams = await DatabaseService.Instance.GetVodStreamsAsync(null);
                     if (_currentCategoryId != selectedCategory.CategoryId) return;
                     // The "all" view has no PIN prompt of its own, so movies from restricted
                     // categories are left out here.
-                    _allMovies = streams.Where((nordaria.Models.CachedVodStream m) => !nordaria.Services.SecurityService.IsCategoryRestricted(m.CategoryId)).Select((nordaria.Models.CachedVodStream m) => new nordaria.Models.VodStream
+                    _allMovies = streams.Where(m => !SecurityService.IsCategoryRestricted(m.CategoryId)).Select(m => new VodStream
                     {
                         StreamId = m.StreamId,
                         Name = m.Name,
@@ -229,34 +235,34 @@ namespace nordaria.Views
                         CategoryId = m.CategoryId,
                         Added = m.Added
                     }).ToList();
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ContentLoading.Visibility = Visibility.Collapsed;
                     ApplyFilters();
                 }
                 else
                 {
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)0;
-                    System.Collections.Generic.List<nordaria.Models.VodStream> movies = await nordaria.Services.ApiService.Instance.GetVodStreamsAsync(_currentCategoryId);
+                    ContentLoading.Visibility = Visibility.Visible;
+                    var movies = await ApiService.Instance.GetVodStreamsAsync(_currentCategoryId);
                     if (_currentCategoryId != selectedCategory.CategoryId) return;
                     _allMovies = movies;
-                    ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+                    ContentLoading.Visibility = Visibility.Collapsed;
                     ApplyFilters();
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
-                ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), System.Windows.Window.GetWindow(this));
+                ContentLoading.Visibility = Visibility.Collapsed;
+                ModernDialog.ShowError(string.Format(App.GetResourceString("str_unexpected_error"), ex.Message), App.GetResourceString("str_error"), Window.GetWindow(this));
             }
         }
-        private void ContentSearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void ContentSearchBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            ((System.Windows.UIElement)ContentSearchPlaceholder).Visibility = (string.IsNullOrEmpty(ContentSearchBox.Text) ? ((System.Windows.Visibility)0) : ((System.Windows.Visibility)2));
+            ContentSearchPlaceholder.Visibility = string.IsNullOrEmpty(ContentSearchBox.Text) ? Visibility.Visible : Visibility.Collapsed;
             _searchQuery = ContentSearchBox.Text.ToLowerInvariant().Trim();
             ApplyFilters();
         }
-        private void SortCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void SortCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (((System.Windows.Controls.Primitives.Selector)SortCombo).SelectedItem is System.Windows.Controls.ComboBoxItem comboBoxItem && comboBoxItem.Tag != null)
+            if (SortCombo.SelectedItem is ComboBoxItem comboBoxItem && comboBoxItem.Tag != null)
             {
                 _sortOrder = comboBoxItem.Tag.ToString();
                 ApplyFilters();
@@ -269,41 +275,41 @@ namespace nordaria.Views
             {
                 return;
             }
-            System.Collections.Generic.IEnumerable<nordaria.Models.VodStream> value = _allMovies.AsEnumerable();
+            IEnumerable<VodStream> result = _allMovies.AsEnumerable();
             if (!string.IsNullOrEmpty(_searchQuery))
             {
-                value = value.Where((nordaria.Models.VodStream m) => m.Name != null && m.Name.ToLowerInvariant().Contains(_searchQuery));
+                result = result.Where(m => m.Name != null && m.Name.ToLowerInvariant().Contains(_searchQuery));
             }
-            value = _sortOrder switch
+            result = _sortOrder switch
             {
-                "DateDesc" => value.OrderByDescending(delegate (nordaria.Models.VodStream m)
+                "DateDesc" => result.OrderByDescending(m =>
                 {
                     // The sort key tries three sources in turn: a numeric Added value, then Added
                     // parsed as a date, then StreamId as an integer. Items matching none of these
                     // get 0 and end up last. For example, Added "2023-05-01" sorts by that date's
                     // ticks.
-                    if (long.TryParse(m.Added, out var result3))
+                    if (long.TryParse(m.Added, out var ticks))
                     {
-                        return result3;
+                        return ticks;
                     }
-                    if (System.DateTime.TryParse(m.Added, out var result4))
+                    if (DateTime.TryParse(m.Added, out var date))
                     {
-                        return result4.Ticks;
+                        return date.Ticks;
                     }
-                    if (int.TryParse(m.StreamId?.ToString(), out var result5))
+                    if (int.TryParse(m.StreamId?.ToString(), out var id))
                     {
-                        return result5;
+                        return id;
                     }
                     return 0L;
                 }),
-                "AZ" => value.OrderBy((nordaria.Models.VodStream m) => m.Name),
-                "ZA" => value.OrderByDescending((nordaria.Models.VodStream m) => m.Name),
-                _ => value,
+                "AZ" => result.OrderBy(m => m.Name),
+                "ZA" => result.OrderByDescending(m => m.Name),
+                _ => result,
             };
-            _filteredMovies = value.ToList();
+            _filteredMovies = result.ToList();
             // Any change to search or sort rebuilds the list from the first page.
             _currentPage = 0;
-            _displayedMovies = new System.Collections.Generic.List<nordaria.Models.VodStream>();
+            _displayedMovies = new List<VodStream>();
             MoviesGrid.ItemsSource = null;
             LoadMoreMovies();
         }
@@ -327,37 +333,37 @@ namespace nordaria.Views
             {
                 if (_currentPage > 0)
                 {
-                    ((System.Windows.UIElement)LoadingMoreIndicator).Visibility = (System.Windows.Visibility)0;
+                    LoadingMoreIndicator.Visibility = Visibility.Visible;
                 }
                 // Offset of the page to add. Page 2 skips 60 items and takes the next 30.
-                int num = _currentPage * 30;
+                int skipCount = _currentPage * PAGE_SIZE;
                 // Every page has already been added.
-                if (num >= _filteredMovies.Count)
+                if (skipCount >= _filteredMovies.Count)
                 {
                     return;
                 }
-                System.Collections.Generic.List<nordaria.Models.VodStream> collection = _filteredMovies.Skip(num).Take(30).ToList();
-                _displayedMovies.AddRange(collection);
+                var newItems = _filteredMovies.Skip(skipCount).Take(PAGE_SIZE).ToList();
+                _displayedMovies.AddRange(newItems);
                 // The same list instance is set again after appending to it, so the control does
                 // not notice the change. The Refresh below makes the new items appear.
                 MoviesGrid.ItemsSource = _displayedMovies;
-                ((System.Windows.Data.CollectionView)MoviesGrid.Items).Refresh();
+                MoviesGrid.Items.Refresh();
                 // Shows loaded versus total, for example "60/143".
                 MovieCountText.Text = string.Format(App.GetResourceString("str_movies_count"), _displayedMovies.Count.ToString() + "/" + _filteredMovies.Count);
                 _currentPage++;
-                ((System.Windows.UIElement)EmptyState).Visibility = (System.Windows.Visibility)2;
+                EmptyState.Visibility = Visibility.Collapsed;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                ModernDialog.ShowError(App.GetResourceString("str_episodes_loading_error").Replace("{0}", ex.Message) ?? "", App.GetResourceString("str_error"), System.Windows.Window.GetWindow(this));
+                ModernDialog.ShowError(App.GetResourceString("str_episodes_loading_error").Replace("{0}", ex.Message), App.GetResourceString("str_error"), Window.GetWindow(this));
             }
             finally
             {
                 _isLoading = false;
-                ((System.Windows.UIElement)LoadingMoreIndicator).Visibility = (System.Windows.Visibility)2;
+                LoadingMoreIndicator.Visibility = Visibility.Collapsed;
             }
         }
-        private void MoviesScrollViewer_ScrollChanged(object sender, System.Windows.Controls.ScrollChangedEventArgs e)
+        private void MoviesScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             // Loads the next page once the view is within 100 pixels of the bottom. The count
             // check stops any further loading after the last item is shown, even while the user
@@ -369,28 +375,28 @@ namespace nordaria.Views
         }
         private void ShowEmptyState()
         {
-            ((System.Windows.UIElement)EmptyState).Visibility = (System.Windows.Visibility)0;
-            ((System.Windows.UIElement)ContentLoading).Visibility = (System.Windows.Visibility)2;
+            EmptyState.Visibility = Visibility.Visible;
+            ContentLoading.Visibility = Visibility.Collapsed;
         }
-        private void Movie_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void Movie_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is System.Windows.Controls.Button button && button.Tag is nordaria.Models.VodStream movie)
+            if (sender is Button button && button.Tag is VodStream movie)
             {
                 // Opens the detail page with a start position of 0.
                 NavigationService?.Navigate(new MovieDetailView(movie, 0L));
             }
         }
-        private void Back_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void Back_Click(object sender, RoutedEventArgs e)
         {
             // Stops the timer so it stops updating this page after navigating away.
             _clockTimer?.Stop();
             NavigationService?.GoBack();
         }
-        private async void ClearHistory_Click(object sender, System.Windows.RoutedEventArgs e)
+        private async void ClearHistory_Click(object sender, RoutedEventArgs e)
         {
-            if (ModernDialog.ShowQuestion(App.GetResourceString("str_clear_history_confirm"), App.GetResourceString("str_confirm"), System.Windows.Window.GetWindow(this)))
+            if (ModernDialog.ShowQuestion(App.GetResourceString("str_clear_history_confirm"), App.GetResourceString("str_confirm"), Window.GetWindow(this)))
             {
-                await nordaria.Services.DatabaseService.Instance.ClearHistoryAsync("movie");
+                await DatabaseService.Instance.ClearHistoryAsync("movie");
                 if (_currentCategoryId == "history")
                 {
                     // Passes null event args to reload the history. The handler accepts a null
