@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -171,6 +172,6 @@ namespace nordaria.Services
             $"{StreamBase("series")}/{episodeId}.{(string.IsNullOrEmpty(containerExtension) ? "mp4" : containerExtension)}";
 
         public string GetCatchupUrl(string streamId, DateTime start, int durationMinutes) =>
-            $"{StreamBase("timeshift")}/{durationMinutes}/{start.ToString("yyyy-MM-dd:HH-mm", System.Globalization.CultureInfo.InvariantCulture)}/{streamId}.ts";
+            $"{StreamBase("timeshift")}/{durationMinutes}/{start.ToString("yyyy-MM-dd:HH-mm", CultureInfo.InvariantCulture)}/{streamId}.ts";
     }
 }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -185,7 +187,7 @@ namespace nordaria.Services
 
                 if (token.IsCancellationRequested) return false;
 
-                // 2. CANLI YAYINLARI ÇEK
+                // CANLI YAYINLARI ÇEK
                 RaiseStatusChanged(App.GetResourceString("str_live_tv") + " " + App.GetResourceString("str_loading"));
                 // The numbers are the progress range for this step: live maps to 20–40, VOD to
                 // 40–65 and series to 65–90, leaving 100 for completion.
@@ -193,7 +195,7 @@ namespace nordaria.Services
 
                 if (token.IsCancellationRequested) return false;
 
-                // 3. VOD VE DİZİLERİ PARALEL ÇEK
+                // VOD VE DİZİLERİ PARALEL ÇEK
                 RaiseStatusChanged(App.GetResourceString("str_loading") + " (" + App.GetResourceString("str_movies") + ", " + App.GetResourceString("str_series") + ", EPG)");
                 // VOD and series run at the same time. Each swallows its own errors, so a failure
                 // in one never fails the run or stops the other.
@@ -267,7 +269,7 @@ namespace nordaria.Services
                 _isSyncing = false;
                 // Every other failure is wrapped into a single localized message, and only the
                 // inner message text is kept.
-                throw new Exception($"{string.Format(App.GetResourceString("str_api_error_desc"), ex.Message)}");
+                throw new Exception(string.Format(App.GetResourceString("str_api_error_desc"), ex.Message));
             }
         }
 
@@ -564,13 +566,13 @@ namespace nordaria.Services
                 var withoutEpg = streamIds.Count - withEpg;
                 
                 // DEBUG LOG - Sonucu dosyaya yaz
-                DebugLogger.Log($"=== EPG SYNC SONUÇ ===");
+                DebugLogger.Log("=== EPG SYNC SONUÇ ===");
                 DebugLogger.Log($"  Süre: {sw.Elapsed.TotalSeconds:N1}s");
                 DebugLogger.Log($"  Toplam kanal: {streamIds.Count}");
                 DebugLogger.Log($"  EPG bulunan: {withEpg}");
                 DebugLogger.Log($"  Toplam EPG kayıt: {totalItems}");
                 DebugLogger.Log($"  EPG bulunamayan: {withoutEpg}");
-                DebugLogger.Log($"======================");
+                DebugLogger.Log("======================");
                 
                 RaiseDetailStatusChanged($"EPG: {totalItems:N0} kayıt ({sw.Elapsed.TotalSeconds:N1}s)");
             }
@@ -727,7 +729,7 @@ namespace nordaria.Services
                 }
                 
                 // String datetime
-                if (DateTime.TryParse(fallbackField, null, System.Globalization.DateTimeStyles.RoundtripKind, out var strDt))
+                if (DateTime.TryParse(fallbackField, null, DateTimeStyles.RoundtripKind, out var strDt))
                 {
                     return strDt.AddHours(shiftHours);
                 }
@@ -770,7 +772,7 @@ namespace nordaria.Services
             try
             {
                 var bytes = Convert.FromBase64String(input);
-                var decoded = System.Text.Encoding.UTF8.GetString(bytes);
+                var decoded = Encoding.UTF8.GetString(bytes);
                 
                 // Decode sonucu anlamlıysa döndür
                 if (decoded.Any(char.IsLetter))

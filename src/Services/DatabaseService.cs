@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using SQLite;
@@ -16,7 +18,7 @@ namespace nordaria.Services
         private (string Query, DateTime Time, List<SearchResultItem> Results) _searchCache;
         private const int SEARCH_CACHE_SECONDS = 5;
         private string? _currentDbPath;
-        private readonly System.Threading.SemaphoreSlim _initLock = new(1, 1);
+        private readonly SemaphoreSlim _initLock = new(1, 1);
 
         public static DatabaseService Instance => _instance ?? (_instance = new DatabaseService());
 
@@ -219,14 +221,14 @@ namespace nordaria.Services
                 var s = streams[i];
                 cached.Add(new CachedLiveStream
                 {
-                    StreamId = s.StreamId?.ToString(),
-                    Num = s.Num?.ToString(),
+                    StreamId = s.StreamId,
+                    Num = s.Num,
                     Name = s.Name,
                     StreamIcon = s.StreamIcon,
-                    CategoryId = s.CategoryId?.ToString(),
-                    TvArchive = s.TvArchive?.ToString(),
-                    TvArchiveDuration = s.TvArchiveDuration?.ToString(),
-                    EpgChannelId = s.EpgChannelId?.ToString(),
+                    CategoryId = s.CategoryId,
+                    TvArchive = s.TvArchive,
+                    TvArchiveDuration = s.TvArchiveDuration,
+                    EpgChannelId = s.EpgChannelId,
                     Order = i
                 });
             }
@@ -251,7 +253,7 @@ namespace nordaria.Services
                 var s = streams[i];
                 cached.Add(new CachedVodStream
                 {
-                    StreamId = s.StreamId?.ToString(),
+                    StreamId = s.StreamId,
                     Name = s.Name,
                     StreamIcon = s.StreamIcon,
                     CategoryId = categoryId,
@@ -283,7 +285,7 @@ namespace nordaria.Services
                 var s = streams[i];
                 cached.Add(new CachedSeriesStream
                 {
-                    SeriesId = s.SeriesId?.ToString(),
+                    SeriesId = s.SeriesId,
                     Name = s.Name,
                     Cover = s.Cover,
                     CategoryId = categoryId,
@@ -930,12 +932,12 @@ namespace nordaria.Services
             // The year pattern strips only a bracketed four-digit group such as "(1999)" or
             // "[2004]", together with its surrounding whitespace. A bare year outside brackets
             // stays in the title.
-            var yearPat = System.Text.RegularExpressions.Regex.Replace(title, @"\s*[\(\[]\d{4}[\)\]]\s*", "");
+            var noYear = Regex.Replace(title, @"\s*[\(\[]\d{4}[\)\]]\s*", "");
             // Colons and en dashes are removed outright, while ASCII hyphens become spaces. So
             // "Spider-Man" becomes "spider man", and "Star Wars: Episode" becomes "star wars
             // episode" after the space collapse.
-            var noDash = yearPat.Replace(":", "").Replace("–", "").Replace("-", " ");
-            var noDoubleSpace = System.Text.RegularExpressions.Regex.Replace(noDash, @"\s+", " ");
+            var noDash = noYear.Replace(":", "").Replace("–", "").Replace("-", " ");
+            var noDoubleSpace = Regex.Replace(noDash, @"\s+", " ");
             return noDoubleSpace.Trim().ToLowerInvariant();
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Linq;
 
@@ -1470,14 +1471,14 @@ public static class LocalizationService
     /// other than the three listed, including "en", maps to "en-US". Each call builds a new
     /// CultureInfo instance, so callers should not rely on getting the same object back.
     /// </summary>
-    public static System.Globalization.CultureInfo GetCurrentCulture()
+    public static CultureInfo GetCurrentCulture()
     {
         return _currentLanguage switch
         {
-            "tr" => new System.Globalization.CultureInfo("tr-TR"),
-            "de" => new System.Globalization.CultureInfo("de-DE"),
-            "hu" => new System.Globalization.CultureInfo("hu-HU"),
-            _ => new System.Globalization.CultureInfo("en-US")
+            "tr" => new CultureInfo("tr-TR"),
+            "de" => new CultureInfo("de-DE"),
+            "hu" => new CultureInfo("hu-HU"),
+            _ => new CultureInfo("en-US")
         };
     }
 

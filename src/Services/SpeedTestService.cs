@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
@@ -37,7 +38,7 @@ public class SpeedTestService
         OnProgress?.Invoke(LocalizationService.Get("str_ping_measuring"));
         try
         {
-            var pings = new System.Collections.Generic.List<long>();
+            var pings = new List<long>();
             using (var pingSender = new Ping())
             {
                 for (int i = 0; i < 20; i++)
@@ -66,7 +67,7 @@ public class SpeedTestService
         {
             var stopwatch = Stopwatch.StartNew();
             long totalBytes = 0;
-            var speeds = new System.Collections.Generic.List<double>();
+            var speeds = new List<double>();
 
             while (stopwatch.ElapsedMilliseconds < TEST_DURATION_MS)
             {
@@ -109,7 +110,7 @@ public class SpeedTestService
             var data = new byte[1024 * 1024]; // 1MB 
             new Random().NextBytes(data);
             var stopwatch = Stopwatch.StartNew();
-            var speeds = new System.Collections.Generic.List<double>();
+            var speeds = new List<double>();
 
             while (stopwatch.ElapsedMilliseconds < TEST_DURATION_MS)
             {

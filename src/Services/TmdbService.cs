@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -82,19 +83,19 @@ public class TmdbService
         if (string.IsNullOrWhiteSpace(title)) return "";
 
         // Remove country prefix like "TR | ", "US | ", "EN | "
-        title = System.Text.RegularExpressions.Regex.Replace(title, @"^[A-Za-z]{2,3}\s*\|\s*", "");
+        title = Regex.Replace(title, @"^[A-Za-z]{2,3}\s*\|\s*", "");
 
         // Remove year in parentheses or brackets: "(2023)", "[2023]"
-        title = System.Text.RegularExpressions.Regex.Replace(title, @"\s*[\(\[]\d{4}[\)\]]\s*", " ");
+        title = Regex.Replace(title, @"\s*[\(\[]\d{4}[\)\]]\s*", " ");
 
         // Remove quality tags: "[HD]", "(HD)", "[4K]", "(FHD)", etc.
-        title = System.Text.RegularExpressions.Regex.Replace(title, @"\s*[\(\[](HD|FHD|UHD|4K|SD|720p|1080p|2160p)[\)\]]\s*", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        title = Regex.Replace(title, @"\s*[\(\[](HD|FHD|UHD|4K|SD|720p|1080p|2160p)[\)\]]\s*", " ", RegexOptions.IgnoreCase);
 
         // Remove trailing episode info like "- S01E01" or "S01 E01"
-        title = System.Text.RegularExpressions.Regex.Replace(title, @"\s*-?\s*S\d+E\d+.*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        title = Regex.Replace(title, @"\s*-?\s*S\d+E\d+.*$", "", RegexOptions.IgnoreCase);
 
         // Clean up multiple spaces
-        title = System.Text.RegularExpressions.Regex.Replace(title, @"\s+", " ");
+        title = Regex.Replace(title, @"\s+", " ");
 
         return title.Trim();
     }

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using nordaria.Services;
 
 namespace nordaria.Services
 {
-    // AIDEV-NOTE: GECE YARISI OTO GÜNCELLEME (AUTO-UPDATE SERVICE)
+    // GECE YARISI OTO GÜNCELLEME (AUTO-UPDATE SERVICE)
     // - Timer her 30 saniyede ayarlanan saati kontrol eder.
     // - Kilit mekanizması eşzamanlı çalışmayı engeller.
     public class AutoUpdateService
@@ -15,19 +17,19 @@ namespace nordaria.Services
         public static AutoUpdateService Instance => _instance ?? (_instance = new AutoUpdateService());
 
         private Timer? _timer;
-        // İFADE: Çakışmayı (paralel çalışmayı) önlemek için senkronizasyon kilidi
+        // Çakışmayı (paralel çalışmayı) önlemek için senkronizasyon kilidi
         private readonly object _lock = new object();
         private bool _isUpdating = false;
 
         public AutoUpdateService()
         {
-            // İFADE: Timer Start çağrılana kadar devre dışı olarak oluşturulur
+            // Timer Start çağrılana kadar devre dışı olarak oluşturulur
             _timer = new Timer(TimerCallback, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void Start()
         {
-            // İFADE: UI thread üzerinde çalışan ana ekranı bloklamamak için Timer 30 sn sonra başlatılır
+            // UI thread üzerinde çalışan ana ekranı bloklamamak için Timer 30 sn sonra başlatılır
             _timer?.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
         }
 
@@ -38,7 +40,7 @@ namespace nordaria.Services
 
         private async void TimerCallback(object? state)
         {
-            // İFADE: Timer (zamanlayıcı) üst üste tetiklendiğinde senkronizasyon çakışmasını engelle
+            // Timer (zamanlayıcı) üst üste tetiklendiğinde senkronizasyon çakışmasını engelle
             lock (_lock)
             {
                 if (_isUpdating) return;
@@ -54,7 +56,7 @@ namespace nordaria.Services
                     return;
                 }
 
-                // İFADE: AutoUpdateTime (Saat:Dakika) parse edilmesi başarılı olursa bu değer saatle karşılaştırılır
+                // AutoUpdateTime (Saat:Dakika) parse edilmesi başarılı olursa bu değer saatle karşılaştırılır
                 if (!TimeSpan.TryParse(settings.AutoUpdateTime, out var targetTime))
                 {
                     _isUpdating = false;
@@ -63,19 +65,19 @@ namespace nordaria.Services
 
                 var now = DateTime.Now;
                 
-                // İFADE: Saat ve dakika tam uyuşuyorsa gün içinde bugün henüz çalışmamış olmalı
+                // Saat ve dakika tam uyuşuyorsa gün içinde bugün henüz çalışmamış olmalı
                 bool isTimeMatch = now.Hour == targetTime.Hours && now.Minute == targetTime.Minutes;
                 bool hasRunToday = settings.LastAutoUpdate.Date == now.Date;
 
                 if (isTimeMatch && !hasRunToday)
                 {
-                    await System.Threading.Tasks.Task.Run(async () => 
+                    await Task.Run(async () => 
                     {
-                        // İFADE: Tüm verileri arka planda senkronize et
+                        // Tüm verileri arka planda senkronize et
                         await DataSyncService.Instance.SyncAllDataAsync().ConfigureAwait(false);
                     }).ConfigureAwait(false);
 
-                    // İFADE: Senkronizasyon tamamlandıktan sonra UI thread üzerinde last update kaydedilir
+                    // Senkronizasyon tamamlandıktan sonra UI thread üzerinde last update kaydedilir
                     await Application.Current.Dispatcher.InvokeAsync(() => 
                     {
                         settings.LastAutoUpdate = DateTime.Now;
@@ -86,7 +88,7 @@ namespace nordaria.Services
             catch(Exception){}
             finally
             {
-                // İFADE: İşlem bitimi senkronizasyon kilidinin finally bloğunda açılması
+                // İşlem bitimi senkronizasyon kilidinin finally bloğunda açılması
                 _isUpdating = false;
             }
         }
@@ -99,47 +101,47 @@ namespace nordaria.Services
 
 public class RemoteConfig
 {
-    [System.Text.Json.Serialization.JsonPropertyName("servers")]
+    [JsonPropertyName("servers")]
     public List<string> Servers { get; set; } = new List<string>();
 
-    [System.Text.Json.Serialization.JsonPropertyName("announcement_title")]
+    [JsonPropertyName("announcement_title")]
     public string? AnnouncementTitle { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("announcement_msg")]
+    [JsonPropertyName("announcement_msg")]
     public string? AnnouncementMsg { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("announcement_date")]
+    [JsonPropertyName("announcement_date")]
     public string? AnnouncementDate { get; set; }
     
-    [System.Text.Json.Serialization.JsonPropertyName("version")]
+    [JsonPropertyName("version")]
     public VersionInfo? Version { get; set; }
     
-    [System.Text.Json.Serialization.JsonPropertyName("whatsapp_url")]
+    [JsonPropertyName("whatsapp_url")]
     public string? WhatsappUrl { get; set; }
     
-    [System.Text.Json.Serialization.JsonPropertyName("telegram_url")]
+    [JsonPropertyName("telegram_url")]
     public string? TelegramUrl { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("apk_url")]
+    [JsonPropertyName("apk_url")]
     public string? ApkUrl { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("signup_url")]
+    [JsonPropertyName("signup_url")]
     public string? SignupUrl { get; set; }
     
-    [System.Text.Json.Serialization.JsonPropertyName("website_url")]
+    [JsonPropertyName("website_url")]
     public string? WebsiteUrl { get; set; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("extend_subscription_url")]
+    [JsonPropertyName("extend_subscription_url")]
     public string? ExtendSubscriptionUrl { get; set; }
 }
 
 public class VersionInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("number")]
+    [JsonPropertyName("number")]
     public string? Number { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("url")]
+    [JsonPropertyName("url")]
     public string? Url { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("mandatory")]
+    [JsonPropertyName("mandatory")]
     public bool Mandatory { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("changelog")]
+    [JsonPropertyName("changelog")]
     public string? Changelog { get; set; }
 }
 

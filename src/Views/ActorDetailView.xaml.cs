@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using nordaria.Models;
 using nordaria.Services;
 
 namespace nordaria.Views
@@ -280,7 +281,7 @@ namespace nordaria.Views
                 {
                     // Only the fields the search result carries are filled in; the detail page
                     // receives nothing else about the stream.
-                    var vod = new nordaria.Models.VodStream
+                    var vod = new VodStream
                     {
                         StreamId = item.Id,
                         Name = item.Name,
@@ -291,7 +292,7 @@ namespace nordaria.Views
                 }
                 else if (item.Type == "SERIES")
                 {
-                    var series = new nordaria.Models.SeriesStream
+                    var series = new SeriesStream
                     {
                         SeriesId = item.Id,
                         Name = item.Name,

@@ -1,11 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using System.Windows.Threading;
+using nordaria.Models;
 using nordaria.Services;
 
 namespace nordaria.Views
@@ -26,7 +33,7 @@ namespace nordaria.Views
             // The handlers on longer-lived objects are detached and the clock stops, so a page left
             // behind is not kept alive; Page_Loaded attaches them again and restarts the clock.
             DataSyncService.Instance.DetailStatusChanged -= OnEpgDetailStatusChanged;
-            nordaria.Services.VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
+            VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
             if (Application.Current.MainWindow is MainWindow mainWin)
             {
                 mainWin.StateChanged -= Window_StateChanged;
@@ -46,10 +53,10 @@ namespace nordaria.Views
             _timer?.Start();
 
             // Önce çık, sonra abone ol (çift aboneliği önler)
-            nordaria.Services.VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
+            VpnService.Instance.PropertyChanged -= VpnService_PropertyChanged;
             // Page_Loaded runs again on every navigation back to this page. Each handler is
             // removed before it is added so it is never attached twice.
-            nordaria.Services.VpnService.Instance.PropertyChanged += VpnService_PropertyChanged;
+            VpnService.Instance.PropertyChanged += VpnService_PropertyChanged;
 
             // Force initial UI update
             // Eğer Template henüz yüklenmediyse burası hata verebilir, Loaded içinde olduğu için genelde sorun yok
@@ -232,9 +239,9 @@ namespace nordaria.Views
                          Dispatcher.BeginInvoke(new Action(async () =>
                          {
                              ExpirationWarningPopup.IsOpen = true;
-                             await System.Threading.Tasks.Task.Delay(100); // Render bekle
+                             await Task.Delay(100); // Render bekle
                              ShakePopup(); // Sallama Animasyonu
-                         }), System.Windows.Threading.DispatcherPriority.Loaded);
+                         }), DispatcherPriority.Loaded);
                     }
                 }
             }
@@ -253,21 +260,21 @@ namespace nordaria.Views
                 // Popup.Child pratikte Border'dır (XAML'de Border"u child olarak verdim)
                 if (ExpirationWarningPopup.Child is Border popupContent)
                 {
-                    var transform = new System.Windows.Media.TranslateTransform();
+                    var transform = new TranslateTransform();
                     popupContent.RenderTransform = transform;
 
                     // Sallama Animasyonu: Soldan Sağa Zigzag
-                    var shake = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(0))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(-10, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(50))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(10, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(100))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(-10, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(150))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(10, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(-5, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(250))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(5, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(300))));
-                    shake.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(0, System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(350))));
+                    var shake = new DoubleAnimationUsingKeyFrames();
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(0))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(-10, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(50))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(10, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(100))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(-10, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(150))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(10, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(-5, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(250))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(5, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(300))));
+                    shake.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(350))));
 
-                    transform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, shake);
+                    transform.BeginAnimation(TranslateTransform.XProperty, shake);
                 }
             }
             catch {}
@@ -286,12 +293,12 @@ namespace nordaria.Views
              {
                  try
                  {
-                     var psi = new System.Diagnostics.ProcessStartInfo
+                     var psi = new ProcessStartInfo
                      {
                          FileName = config.ExtendSubscriptionUrl,
                          UseShellExecute = true
                      };
-                     System.Diagnostics.Process.Start(psi);
+                     Process.Start(psi);
                  }
                  catch (Exception ex)
                  {
@@ -321,7 +328,7 @@ namespace nordaria.Views
         private void UpdateDateDisplay()
         {
             var settings = ConfigService.Instance.Settings;
-            var currentCulture = nordaria.Services.LocalizationService.GetCurrentCulture();
+            var currentCulture = LocalizationService.GetCurrentCulture();
             
             // A null settings object falls back to the 12-hour format. Both strings use the app's
             // localization culture, not the thread culture.
@@ -386,7 +393,7 @@ namespace nordaria.Views
 
         private async void VpnList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (VpnList.SelectedItem is Models.VpnServer server)
+            if (VpnList.SelectedItem is VpnServer server)
             {
                 // Selection is cleared first so clicking the same server again raises
                 // SelectionChanged. Reselecting the server already connected does nothing.
@@ -407,7 +414,7 @@ namespace nordaria.Views
             VpnService.Instance.Disconnect();
             VpnPopup.IsOpen = false;
         }
-        private void VpnService_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void VpnService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // PropertyChanged can arrive from a background thread. Only Status and IsConnected
             // changes redraw the button.
@@ -433,66 +440,65 @@ namespace nordaria.Views
              if (txtStatus == null || icon == null) return;
 
              bool isConn = VpnService.Instance.IsConnected;
-             string s = VpnService.Instance.Status;
+             string currentStatus = VpnService.Instance.Status;
 
              // Translation logic
-             string translatedStatus = s;
+             string translatedStatus = currentStatus;
              // Only these exact status strings from VpnService are localized. Any other status,
              // apart from an "Error" prefix, is shown as it comes.
-             if (s == "Connected") translatedStatus = App.GetResourceString("str_vpn_connected");
-             else if (s == "Disconnected") translatedStatus = App.GetResourceString("str_vpn_disconnected");
-             else if (s == "Connecting...") translatedStatus = App.GetResourceString("str_vpn_connecting");
-             else if (s == "Disconnecting...") translatedStatus = App.GetResourceString("str_vpn_disconnecting");
-             else if (s.StartsWith("Error")) translatedStatus = App.GetResourceString("str_vpn_error");
+             if (currentStatus == "Connected") translatedStatus = App.GetResourceString("str_vpn_connected");
+             else if (currentStatus == "Disconnected") translatedStatus = App.GetResourceString("str_vpn_disconnected");
+             else if (currentStatus == "Connecting...") translatedStatus = App.GetResourceString("str_vpn_connecting");
+             else if (currentStatus == "Disconnecting...") translatedStatus = App.GetResourceString("str_vpn_disconnecting");
+             else if (currentStatus.StartsWith("Error")) translatedStatus = App.GetResourceString("str_vpn_error");
 
              txtStatus.Text = translatedStatus;
              
              if (isConn) 
              {
                  // CONNECTED STATE
-                 txtStatus.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#2ecc71");
+                 txtStatus.Foreground = (Brush)new BrushConverter().ConvertFrom("#2ecc71");
                  BtnDisconnect.Visibility = Visibility.Visible; // Show disconnect option
                  TxtVpnMsg.Text = App.GetResourceString("str_vpn_connected") + ": " + (VpnService.Instance.CurrentServer?.Name ?? App.GetResourceString("str_unknown"));
                  
-                 icon.Fill = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#2ecc71");
+                 icon.Fill = (Brush)new BrushConverter().ConvertFrom("#2ecc71");
                  
                  if (graphCanvas != null) 
                  {
                      graphCanvas.Visibility = Visibility.Visible;
                  }
                      
-                 if (borderTemplate != null) borderTemplate.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#112ecc71");
+                 if (borderTemplate != null) borderTemplate.Background = (Brush)new BrushConverter().ConvertFrom("#112ecc71");
              }
              else
              {
                  // DISCONNECTED STATE
                  // Check error color
-                 if (s.Contains("Error"))
-                     txtStatus.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#e74c3c");
+                 if (currentStatus.Contains("Error"))
+                     txtStatus.Foreground = (Brush)new BrushConverter().ConvertFrom("#e74c3c");
                  else
-                     txtStatus.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#888");
+                     txtStatus.Foreground = (Brush)new BrushConverter().ConvertFrom("#888");
                      
                  BtnDisconnect.Visibility = Visibility.Collapsed;
                  TxtVpnMsg.Text = App.GetResourceString("str_vpn_select_to_connect");
                  
-                 icon.Fill = System.Windows.Media.Brushes.White;
+                 icon.Fill = Brushes.White;
                  
                  if (graphCanvas != null) 
                  {
                      graphCanvas.Visibility = Visibility.Collapsed;
                  }
                      
-                 if (borderTemplate != null) borderTemplate.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#1a1a1a");
+                 if (borderTemplate != null) borderTemplate.Background = (Brush)new BrushConverter().ConvertFrom("#1a1a1a");
              }
 
              // Listeyi güncelle (Seçili olanı işaretle)
-             if (VpnList.ItemsSource is List<Models.VpnServer> servers)
+             if (VpnList.ItemsSource is List<VpnServer> servers)
              {
                  var curId = VpnService.Instance.CurrentServer?.Id;
-                 foreach (var sItem in servers)
+                 foreach (var server in servers)
                  {
-                     bool conn = isConn && sItem.Id == curId;
-                     sItem.IsConnected = conn;
+                     server.IsConnected = isConn && server.Id == curId;
                  }
                  VpnList.Items.Refresh();
              }
@@ -568,7 +574,7 @@ namespace nordaria.Views
             }
         }
 
-        private void Profile_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Profile_Click(object sender, MouseButtonEventArgs e)
         {
             ProfilePopup.IsOpen = !ProfilePopup.IsOpen;
         }
@@ -638,7 +644,7 @@ namespace nordaria.Views
             NoResultsText.Visibility = Visibility.Collapsed;
             GlobalSearchResultsList.Visibility = Visibility.Collapsed;
 
-            System.Collections.Generic.List<SearchResultItem> results;
+            List<SearchResultItem> results;
 
             if (ActorSearchToggle.IsChecked == true)
             {
@@ -660,7 +666,7 @@ namespace nordaria.Views
                 _isUpdatingResults = true;
                 GlobalSearchResultsList.SelectedIndex = -1;
                 // Gruplama için CollectionViewSource güncelle
-                var cvs = this.Resources["SearchResultsGrouped"] as System.Windows.Data.CollectionViewSource;
+                var cvs = this.Resources["SearchResultsGrouped"] as CollectionViewSource;
                 // Assigning the CollectionViewSource keeps results grouped by Type, as the list in
                 // the XAML binds to it.
                 if (cvs != null)
@@ -684,7 +690,7 @@ namespace nordaria.Views
         /// Only the first person returned is used. Any empty step or exception gives an empty list,
         /// which the caller shows as "no results".
         /// </summary>
-        private async Task<System.Collections.Generic.List<SearchResultItem>> PerformActorSearchAsync(string query)
+        private async Task<List<SearchResultItem>> PerformActorSearchAsync(string query)
         {
             try 
             {
@@ -694,7 +700,7 @@ namespace nordaria.Views
                 if (persons == null || persons.Count == 0)
                 {
                     // Bulunamazsa boş liste döndür
-                    return new System.Collections.Generic.List<SearchResultItem>();
+                    return new List<SearchResultItem>();
                 }
 
                 // En popüler/ilk sonucu al
@@ -705,19 +711,17 @@ namespace nordaria.Views
 
                 if (credits == null || credits.Count == 0)
                 {
-                    return new System.Collections.Generic.List<SearchResultItem>();
+                    return new List<SearchResultItem>();
                 }
 
                 // 3. TMDB eşleştirmesi üzerinden bu başlıkları yerel playliste eşle
-                var matchedLocalContent = await DatabaseService.Instance.MatchTmdbCreditsWithLocalAsync(credits);
-
-                return matchedLocalContent;
+                return await DatabaseService.Instance.MatchTmdbCreditsWithLocalAsync(credits);
             }
             catch (Exception ex)
             {
                 // Hata olursa sessizce algıla veya log at
-                System.Diagnostics.Debug.WriteLine($"Actor search error: {ex.Message}");
-                return new System.Collections.Generic.List<SearchResultItem>();
+                Debug.WriteLine($"Actor search error: {ex.Message}");
+                return new List<SearchResultItem>();
             }
         }
 
@@ -766,7 +770,7 @@ namespace nordaria.Views
             {
                 if (item.Type == "CATCHUP")
                 {
-                    var stream = new nordaria.Models.LiveStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image, CategoryId = item.CategoryId, TvArchive = item.TvArchive };
+                    var stream = new LiveStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image, CategoryId = item.CategoryId, TvArchive = item.TvArchive };
                     NavigationService?.Navigate(new CatchupView(stream));
                 }
                 else if (item.Type == "LIVE")
@@ -775,12 +779,12 @@ namespace nordaria.Views
                 }
                 else if (item.Type == "VOD" || item.Type == "MOVIE" || item.Type == "GOLABAL_MOVIE")
                 {
-                    var vod = new nordaria.Models.VodStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image, CategoryId = item.CategoryId };
+                    var vod = new VodStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image, CategoryId = item.CategoryId };
                     NavigationService?.Navigate(new MovieDetailView(vod));
                 }
                 else if (item.Type == "SERIES")
                 {
-                    var series = new nordaria.Models.SeriesStream { SeriesId = item.Id, Name = item.Name, Cover = item.Image, CategoryId = item.CategoryId };
+                    var series = new SeriesStream { SeriesId = item.Id, Name = item.Name, Cover = item.Image, CategoryId = item.CategoryId };
                     NavigationService?.Navigate(new SeriesDetailView(series));
                 }
 
@@ -795,13 +799,13 @@ namespace nordaria.Views
         }
 
         // Dışarı tıklanınca kapat (Arka planda)
-        private void GlobalSearchOverlay_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void GlobalSearchOverlay_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // 1. Safety Check
             if (GlobalSearchResultsBorder == null) return;
 
             // 2. Get accurate original source
-            var source = e.OriginalSource as System.Windows.DependencyObject;
+            var source = e.OriginalSource as DependencyObject;
             // Only clicks outside the results border close the search. IsDescendant walks the
             // visual tree, so clicks on content inside it keep the overlay open.
             if (source == null) return;
@@ -814,13 +818,13 @@ namespace nordaria.Views
             }
         }
 
-        private static bool IsDescendant(System.Windows.DependencyObject child, System.Windows.DependencyObject parent)
+        private static bool IsDescendant(DependencyObject child, DependencyObject parent)
         {
             var current = child;
             while (current != null)
             {
                 if (current == parent) return true;
-                current = System.Windows.Media.VisualTreeHelper.GetParent(current);
+                current = VisualTreeHelper.GetParent(current);
             }
             return false;
         }
@@ -887,7 +891,7 @@ namespace nordaria.Views
                  if (mixed.Count > 0)
                  {
                      RecentlyWatchedSection.Visibility = Visibility.Visible;
-                     var viewModels = new System.Collections.Generic.List<RecentlyWatchedViewModel>();
+                     var viewModels = new List<RecentlyWatchedViewModel>();
                      
                      foreach (var item in mixed)
                      {
@@ -935,18 +939,18 @@ namespace nordaria.Views
                 {
                     if (item.Type == "movie")
                     {
-                         var vod = new nordaria.Models.VodStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image };
+                         var vod = new VodStream { StreamId = item.Id, Name = item.Name, StreamIcon = item.Image };
                          NavigationService.Navigate(new MovieDetailView(vod, item.Position));
                     }
                     else if (item.Type == "series")
                     {
                          // Dizi ID'si yoksa bölüm ID'sini kullan
-                         string sId = item.SeriesId;
+                         string seriesId = item.SeriesId;
                          // Older series entries without a SeriesId reopen by their episode id. The
                          // episode id and position are passed for resuming.
-                         if (string.IsNullOrEmpty(sId)) sId = item.Id;
+                         if (string.IsNullOrEmpty(seriesId)) seriesId = item.Id;
 
-                         var series = new nordaria.Models.SeriesStream { SeriesId = sId, Name = item.Name, Cover = item.Image };
+                         var series = new SeriesStream { SeriesId = seriesId, Name = item.Name, Cover = item.Image };
                          NavigationService.Navigate(new SeriesDetailView(series, item.Position, item.Id));
                     }
                 }
@@ -989,12 +993,12 @@ namespace nordaria.Views
                 {
                     try
                     {
-                        var psi = new System.Diagnostics.ProcessStartInfo
+                        var psi = new ProcessStartInfo
                         {
                             FileName = url,
                             UseShellExecute = true
                         };
-                        System.Diagnostics.Process.Start(psi);
+                        Process.Start(psi);
                     }
                     catch (Exception ex)
                     {
@@ -1010,7 +1014,7 @@ namespace nordaria.Views
 
         private void UpdateSocialButtonsVisibility()
         {
-             var config = nordaria.Services.ConfigManager.RemoteConfig;
+             var config = ConfigManager.RemoteConfig;
              // Without a remote config the buttons keep their XAML visibility.
              if (config == null) return;
 
@@ -1074,9 +1078,9 @@ namespace nordaria.Views
                                  int pct = (int)((double)curr / total * 100);
                                  EpgSubtitle.Text = $"EPG: {pct}%";
                                  
-                                 var anim = new System.Windows.Media.Animation.DoubleAnimation(140.0 * pct / 100.0, TimeSpan.FromMilliseconds(200)) 
+                                 var anim = new DoubleAnimation(140.0 * pct / 100.0, TimeSpan.FromMilliseconds(200)) 
                                  { 
-                                     EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } 
+                                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } 
                                  };
                                  
                                  EpgProgressBar.BeginAnimation(WidthProperty, anim);

@@ -1,4 +1,6 @@
+using nordaria.Services;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -16,9 +18,9 @@ namespace nordaria.Views
             public bool IsLocked { get; set; }
         }
 
-        private System.Collections.Generic.List<CategoryVisibilityItem> _liveItems;
-        private System.Collections.Generic.List<CategoryVisibilityItem> _movieItems;
-        private System.Collections.Generic.List<CategoryVisibilityItem> _seriesItems;
+        private List<CategoryVisibilityItem> _liveItems;
+        private List<CategoryVisibilityItem> _movieItems;
+        private List<CategoryVisibilityItem> _seriesItems;
 
         public HiddenContentSettingsView()
         {
@@ -32,12 +34,12 @@ namespace nordaria.Views
         /// </summary>
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            var settings = nordaria.Services.ConfigService.Instance.GetCurrentParentalSettings();
+            var settings = ConfigService.Instance.GetCurrentParentalSettings();
             // Missing lists count as empty, so every category starts visible and unlocked.
-            var hidden = settings.HiddenCategories ?? new System.Collections.Generic.List<string>();
-            var locked = settings.LockedCategories ?? new System.Collections.Generic.List<string>();
+            var hidden = settings.HiddenCategories ?? new List<string>();
+            var locked = settings.LockedCategories ?? new List<string>();
 
-            var live = await nordaria.Services.DatabaseService.Instance.GetCategoriesAsync("live");
+            var live = await DatabaseService.Instance.GetCategoriesAsync("live");
             // The list is sorted by name for display; the order has no effect on what gets saved.
             _liveItems = live
                 .Select(c => new CategoryVisibilityItem { CategoryId = c.CategoryId, CategoryName = c.CategoryName, IsVisible = !hidden.Contains(c.CategoryId), IsLocked = locked.Contains(c.CategoryId) })
@@ -45,14 +47,14 @@ namespace nordaria.Views
                 .ToList();
             LiveList.ItemsSource = _liveItems;
 
-            var movies = await nordaria.Services.DatabaseService.Instance.GetCategoriesAsync("vod");
+            var movies = await DatabaseService.Instance.GetCategoriesAsync("vod");
             _movieItems = movies
                 .Select(c => new CategoryVisibilityItem { CategoryId = c.CategoryId, CategoryName = c.CategoryName, IsVisible = !hidden.Contains(c.CategoryId), IsLocked = locked.Contains(c.CategoryId) })
                 .OrderBy(x => x.CategoryName)
                 .ToList();
             MovieList.ItemsSource = _movieItems;
 
-            var series = await nordaria.Services.DatabaseService.Instance.GetCategoriesAsync("series");
+            var series = await DatabaseService.Instance.GetCategoriesAsync("series");
             _seriesItems = series
                 .Select(c => new CategoryVisibilityItem { CategoryId = c.CategoryId, CategoryName = c.CategoryName, IsVisible = !hidden.Contains(c.CategoryId), IsLocked = locked.Contains(c.CategoryId) })
                 .OrderBy(x => x.CategoryName)
@@ -65,8 +67,8 @@ namespace nordaria.Views
             // The lists stay null until loading finishes. Saving waits for all three, so the
             // hidden and locked entries of a tab not yet loaded are not dropped.
             if (_liveItems == null || _movieItems == null || _seriesItems == null) return;
-            var newHiddenList = new System.Collections.Generic.List<string>();
-            var newLockedList = new System.Collections.Generic.List<string>();
+            var newHiddenList = new List<string>();
+            var newLockedList = new List<string>();
             if (_liveItems != null)
             {
                 newHiddenList.AddRange(_liveItems.Where(x => !x.IsVisible).Select(x => x.CategoryId));
@@ -83,15 +85,15 @@ namespace nordaria.Views
                 newLockedList.AddRange(_seriesItems.Where(x => x.IsLocked).Select(x => x.CategoryId));
             }
 
-            var settings = nordaria.Services.ConfigService.Instance.GetCurrentParentalSettings();
+            var settings = ConfigService.Instance.GetCurrentParentalSettings();
 
             // Removing lock (lock -> none / hidden)? Ask for current PIN first.
-            var removedLocks = (settings.LockedCategories ?? new System.Collections.Generic.List<string>()).Where(id => !newLockedList.Contains(id)).ToList();
+            var removedLocks = (settings.LockedCategories ?? new List<string>()).Where(id => !newLockedList.Contains(id)).ToList();
             // Removing any lock needs the current PIN; if it is not verified nothing is saved and
             // the page stays open.
             if (removedLocks.Count > 0 && !string.IsNullOrEmpty(settings.ParentalPin))
             {
-                if (!nordaria.Services.SecurityService.VerifyParentalPin(Window.GetWindow(this))) return;
+                if (!SecurityService.VerifyParentalPin(Window.GetWindow(this))) return;
             }
 
             // Setting lock (hidden -> locked, or none -> locked)? Ask for new password/PIN.
@@ -115,7 +117,7 @@ namespace nordaria.Views
             settings.LockedCategories = newLockedList;
             // Settings change in memory first and are persisted here for the current profile
             // before going back.
-            nordaria.Services.ConfigService.Instance.Save();
+            ConfigService.Instance.Save();
             this.NavigationService?.GoBack();
         }
 

@@ -353,14 +353,14 @@ namespace nordaria.Views
                 {
                     try
                     {
-                        var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+                        var bitmap = new BitmapImage();
                         bitmap.BeginInit();
                         // new Uri throws on a relative or malformed string. The catch then clears
                         // the icon.
                         bitmap.UriSource = new Uri(iconUrl);
                         // OnLoad reads the whole image during EndInit, so the source is not held
                         // open afterwards.
-                        bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
                         bitmap.EndInit();
                         ChannelIcon.Source = bitmap;
                     }
@@ -386,12 +386,12 @@ namespace nordaria.Views
             _isPlaying = isPlaying;
             if (isPlaying)
             {
-                PlayPauseIcon.Data = (System.Windows.Media.Geometry)FindResource("Icon_Pause");
+                PlayPauseIcon.Data = (Geometry)FindResource("Icon_Pause");
                 PlayPauseIcon.Margin = new Thickness(2, 0, 0, 0); // Pause icon fine-tune
             }
             else
             {
-                PlayPauseIcon.Data = (System.Windows.Media.Geometry)FindResource("Icon_Play");
+                PlayPauseIcon.Data = (Geometry)FindResource("Icon_Play");
                 PlayPauseIcon.Margin = new Thickness(4, 0, 0, 0); // Triangle fine-tune
             }
         }
@@ -517,7 +517,7 @@ namespace nordaria.Views
                 {
                     return true;
                 }
-                source = System.Windows.Media.VisualTreeHelper.GetParent(source);
+                source = VisualTreeHelper.GetParent(source);
             }
             return false;
         }

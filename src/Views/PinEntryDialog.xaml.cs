@@ -83,7 +83,7 @@ namespace nordaria.Views
             Close();
         }
 
-        private void PinBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void PinBox_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
             {
@@ -96,7 +96,7 @@ namespace nordaria.Views
             }
         }
 
-        private void ForgotPin_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void ForgotPin_Click(object sender, RoutedEventArgs e)
         {
 			if (MasterPinArea.Visibility == Visibility.Visible)
 			{

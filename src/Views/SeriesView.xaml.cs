@@ -296,13 +296,13 @@ namespace nordaria.Views
 
             IEnumerable<SeriesStream> result = _allSeries;
 
-            // 1. Filter by search text
+            // Filter by search text
             if (!string.IsNullOrEmpty(_searchQuery))
             {
                 result = result.Where(s => s.Name != null && s.Name.ToLowerInvariant().Contains(_searchQuery));
             }
 
-            // 2a. Client-side sort
+            // Client-side sort
             switch (_sortOrder)
             {
                 // Date keys are tried in order: LastModified as a long, then ReleaseDate, then a

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Threading.Tasks;
 using nordaria.Services;
 
@@ -281,7 +283,7 @@ namespace nordaria.Views
             BtnSpeedTest.Content = App.GetResourceString("str_test_running");
             // The button is greyed while the test runs and restored to its accent colour in the
             // finally block.
-            BtnSpeedTest.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#444");
+            BtnSpeedTest.Background = (Brush)new BrushConverter().ConvertFrom("#444");
 
             TxtDownload.Text = "-";
             TxtUpload.Text = "-";
@@ -316,7 +318,7 @@ namespace nordaria.Views
             {
                 BtnSpeedTest.IsEnabled = true;
                 BtnSpeedTest.Content = App.GetResourceString("str_restart_test");
-                BtnSpeedTest.Background = (System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFrom("#d41f38");
+                BtnSpeedTest.Background = (Brush)new BrushConverter().ConvertFrom("#d41f38");
                 // Always unsubscribes, even after a failure, so that later runs do not leave stale
                 // handlers on the singleton service updating this page.
                 SpeedTestService.Instance.OnProgress -= progressHandler;
@@ -352,8 +354,8 @@ namespace nordaria.Views
 
                     // Starts a new instance before shutting down so the app comes back up with
                     // default settings; if ProcessPath is null the app only exits.
-                    var exePath = System.Environment.ProcessPath;
-                    if (exePath != null) System.Diagnostics.Process.Start(exePath);
+                    var exePath = Environment.ProcessPath;
+                    if (exePath != null) Process.Start(exePath);
                     Application.Current.Shutdown();
                 }
                 catch (Exception ex)
