@@ -36,8 +36,8 @@ public static class SecurityService
         if (string.IsNullOrEmpty(config.ParentalPin))
         {
             // If no PIN is set, prompt to set an initial one.
-            var newDialog = PinEntryDialog.ShowDialog(owner, out string newPin, "", true);
-            if (newDialog == true && !string.IsNullOrEmpty(newPin))
+            var newPinResult = PinEntryDialog.ShowDialog(owner, out string newPin, "", true);
+            if (newPinResult == true && !string.IsNullOrEmpty(newPin))
             {
                 config.ParentalPin = newPin;
                 ConfigService.Instance.Save();
@@ -47,11 +47,11 @@ public static class SecurityService
         }
 
         // Verify
-        var dialog = PinEntryDialog.ShowDialog(owner, out string enteredPin, out bool requestedReset, config.ParentalPin, false);
+        var pinResult = PinEntryDialog.ShowDialog(owner, out string enteredPin, out bool requestedReset, config.ParentalPin, false);
         if (requestedReset)
         {
-            var resetDialog = PinEntryDialog.ShowDialog(owner, out string resetPin, "", true);
-            if (resetDialog == true && !string.IsNullOrEmpty(resetPin))
+            var resetPinResult = PinEntryDialog.ShowDialog(owner, out string resetPin, "", true);
+            if (resetPinResult == true && !string.IsNullOrEmpty(resetPin))
             {
                 config.ParentalPin = resetPin;
                 ConfigService.Instance.Save();
@@ -60,6 +60,6 @@ public static class SecurityService
             return false;
         }
         
-        return dialog == true;
+        return pinResult == true;
     }
 }

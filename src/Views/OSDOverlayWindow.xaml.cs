@@ -928,7 +928,7 @@ namespace nordaria.Views
             }
             else
             {
-                // Request media info - MainWindow will call ShowMediaInfo with data
+                // Request media info - PlayerWindow will call ShowMediaInfo with data
                 OnRequestMediaInfo?.Invoke();
             }
         }

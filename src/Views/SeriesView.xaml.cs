@@ -105,12 +105,12 @@ namespace nordaria.Views
 
             if (string.IsNullOrEmpty(searchText))
             {
-                var staticItem = new Category { CategoryId = "favorites", CategoryName = "⭐ " + App.GetResourceString("str_favorites") };
-                var fullCat = new List<Category> { staticItem };
-                fullCat.Add(new Category { CategoryId = "history", CategoryName = "🕒 " + App.GetResourceString("str_history") });
-                fullCat.Add(new Category { CategoryId = "all", CategoryName = "📺 " + App.GetResourceString("str_all_series") });
-                fullCat.AddRange(_allCategories);
-                CategoryList.ItemsSource = fullCat;
+                var favoritesCategory = new Category { CategoryId = "favorites", CategoryName = "⭐ " + App.GetResourceString("str_favorites") };
+                var fullCategories = new List<Category> { favoritesCategory };
+                fullCategories.Add(new Category { CategoryId = "history", CategoryName = "🕒 " + App.GetResourceString("str_history") });
+                fullCategories.Add(new Category { CategoryId = "all", CategoryName = "📺 " + App.GetResourceString("str_all_series") });
+                fullCategories.AddRange(_allCategories);
+                CategoryList.ItemsSource = fullCategories;
                 return;
             }
 
