@@ -48,8 +48,12 @@ namespace nordaria.Services
             return await _httpClient.GetStringAsync(url).ConfigureAwait(false);
         }
 
+        /// <summary>The panel's player_api.php address for an action, with the credentials escaped.</summary>
+        public static string PlayerApiUrl(string? loginUrl, string? username, string? password, string action) =>
+            $"{loginUrl}/player_api.php?username={Uri.EscapeDataString(username ?? "")}&password={Uri.EscapeDataString(password ?? "")}&action={action}";
+
         private string ActionUrl(string action) =>
-            $"{CurrentUser!.LoginUrl}/player_api.php?username={Uri.EscapeDataString(CurrentUser.Username ?? "")}&password={Uri.EscapeDataString(CurrentUser.Password ?? "")}&action={action}";
+            PlayerApiUrl(CurrentUser!.LoginUrl, CurrentUser.Username, CurrentUser.Password, action);
 
         private async Task<List<T>> GetListAsync<T>(string action)
         {

@@ -282,7 +282,7 @@ namespace nordaria.Services
                 // makes the caller abort.
                 if (user == null) return new List<Category>();
 
-                var url = $"{user.LoginUrl}/player_api.php?username={Uri.EscapeDataString(user.Username ?? "")}&password={Uri.EscapeDataString(user.Password ?? "")}&action={action}";
+                var url = ApiService.PlayerApiUrl(user.LoginUrl, user.Username, user.Password, action);
                 var json = await ApiService.Instance.GetJsonAsync(url).ConfigureAwait(false);
                 var categories = JsonSerializer.Deserialize<List<Category>>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
@@ -607,7 +607,7 @@ namespace nordaria.Services
             // 1. get_simple_data_table (base64 encoded but not encrypted)
             try
             {
-                var url = $"{loginUrl}/player_api.php?username={Uri.EscapeDataString(username ?? "")}&password={Uri.EscapeDataString(password ?? "")}&action=get_simple_data_table&stream_id={streamId}";
+                var url = ApiService.PlayerApiUrl(loginUrl, username, password, $"get_simple_data_table&stream_id={streamId}");
                 // Any error on the first endpoint, HTTP or timeout, is swallowed so that the
                 // short-EPG request below is always tried.
                 var json = await client.GetStringAsync(url);
@@ -622,7 +622,7 @@ namespace nordaria.Services
                 {
                     // The fallback asks for at most 200 entries. Both endpoints go through the
                     // same parser.
-                    var url = $"{loginUrl}/player_api.php?username={Uri.EscapeDataString(username ?? "")}&password={Uri.EscapeDataString(password ?? "")}&action=get_short_epg&stream_id={streamId}&limit=200";
+                    var url = ApiService.PlayerApiUrl(loginUrl, username, password, $"get_short_epg&stream_id={streamId}&limit=200");
                     var json = await client.GetStringAsync(url);
                     items = ParseEpgJson(json, streamId, shift);
                 }
