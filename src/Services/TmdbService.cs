@@ -56,7 +56,7 @@ public class TmdbService
 
     private readonly HttpClient _httpClient;
     private const string API_KEY = "YOUR_TMDB_API_KEY";
-    // Read on every call, as DeviceService reads its address (AppSettings.TmdbApiUrl).
+    // Read from the settings (AppSettings.TmdbApiUrl) on every call.
     private static string BASE_URL => ConfigService.Instance.Settings.TmdbApiUrl;
 
     private TmdbService()
